@@ -1,0 +1,16 @@
+namespace Fortress.Engine.Scanning;
+
+/// <summary>
+/// The outcome of scanning one file. <paramref name="Status"/> distinguishes a successful
+/// scan from a file that could not be read — conflating "clean" with "unreadable" would let
+/// a locked file masquerade as safe.
+/// </summary>
+public sealed record FileScanResult(
+    string Path,
+    FileScanStatus Status,
+    string? Sha256,
+    long Size,
+    FileKind Kind,
+    Verdict Verdict,
+    IReadOnlyList<Finding> Findings,
+    string? Message);

@@ -1,0 +1,5 @@
+using Microsoft.Win32.SafeHandles;
+using System.Buffers;
+using System.Security.Cryptography;
+
+namespace Fortress.Engine.Scanning;

@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+
+namespace Fortress.Contracts;
+
+[JsonSourceGenerationOptions(DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(DefenseStatus))]
+[JsonSerializable(typeof(ProtectedSitesParams))]
+[JsonSerializable(typeof(WebCheckParams))]
+[JsonSerializable(typeof(WebCheckResult))]
+[JsonSerializable(typeof(RestoreCandidatesResult))]
+[JsonSerializable(typeof(PathsParams))]
+[JsonSerializable(typeof(RestoreResult))]
+[JsonSerializable(typeof(ConnectionsResult))]
+[JsonSerializable(typeof(FirewallRuleParams))]
+[JsonSerializable(typeof(UsbModeParams))]
+[JsonSerializable(typeof(AlertsSinceParams))]
+[JsonSerializable(typeof(AlertsResult))]
+[JsonSerializable(typeof(RestoreParams))]
+public sealed partial class DefenseJsonContext : JsonSerializerContext;

@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Fortress.Contracts;
+
+/// <summary>Input for <c>realtime.set</c>.</summary>
+public sealed record RealtimeSetParams([property: JsonPropertyName("enabled")] bool Enabled);
+
+/// <summary>Input for <c>incidents.clear</c>.</summary>
+public sealed record IncidentsClearParams([property: JsonPropertyName("ids")] long[] Ids);
+
+/// <summary>
+/// The live monitoring picture, for the Realtime window.
+/// </summary>
+public sealed record RealtimeStatus(
+    [property: JsonPropertyName("enabled")] bool Enabled,
+    [property: JsonPropertyName("running")] bool Running,
+    [property: JsonPropertyName("watchingFiles")] bool WatchingFiles,
+    [property: JsonPropertyName("watchingProcesses")] bool WatchingProcesses,
+    [property: JsonPropertyName("sources")] IReadOnlyList<SourceInfo> Sources,
+    [property: JsonPropertyName("eventsReceived")] long EventsReceived,
+    [property: JsonPropertyName("eventsDropped")] long EventsDropped,
+    [property: JsonPropertyName("filesScanned")] long FilesScanned,
+    [property: JsonPropertyName("filesPending")] int FilesPending,
+    [property: JsonPropertyName("detections")] long Detections,
+    [property: JsonPropertyName("alerts")] long Alerts,
+    [property: JsonPropertyName("processesTerminated")] long ProcessesTerminated,
+    [property: JsonPropertyName("rules")] int Rules,
+    [property: JsonPropertyName("selfProtection")] SelfProtectionInfo SelfProtection);
+
+/// <summary>One event source, so the UI can show what really reaches Fortress.</summary>
+public sealed record SourceInfo(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("running")] bool Running,
+    [property: JsonPropertyName("providesProcessIds")] bool ProvidesProcessIds,
+    [property: JsonPropertyName("detail")] string Detail,
+    [property: JsonPropertyName("events")] long Events);
+
+/// <summary>How far Fortress has hardened itself against being stopped.</summary>
+public sealed record SelfProtectionInfo(
+    [property: JsonPropertyName("processHardened")] bool ProcessHardened,
+    [property: JsonPropertyName("integrityChecked")] bool IntegrityChecked,
+    [property: JsonPropertyName("integrityOk")] bool IntegrityOk,
+    [property: JsonPropertyName("problems")] IReadOnlyList<string> Problems,
+    [property: JsonPropertyName("limits")] string Limits);

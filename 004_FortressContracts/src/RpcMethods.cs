@@ -1,0 +1,1 @@
+namespace Fortress.Contracts;

@@ -1,0 +1,88 @@
+using System.Text.Json.Serialization;
+
+namespace Fortress.Contracts;
+
+// ── Params ────────────────────────────────────────────────────────
+
+/// <summary>Parameters for scan.start.</summary>
+public sealed record ScanStartParams(
+    IReadOnlyList<string> Paths,
+    string? Label = null);
+
+/// <summary>Parameters for job-scoped methods (status, cancel).</summary>
+public sealed record JobIdParams(long Id);
+
+/// <summary>Parameters for a numeric ID (quarantine restore/delete).</summary>
+public sealed record IdParams(long Id);
+
+/// <summary>Parameters for scan.history.</summary>
+public sealed record LimitParams(int Limit = 100);
+
+// ── Results ───────────────────────────────────────────────────────
+
+/// <summary>Result of scan.start — the new job ID.</summary>
+public sealed record ScanStartResult(long Id);
+
+/// <summary>Queued or running scan job projection.</summary>
+public sealed record ScanJobInfo(
+    long Id,
+    string Label,
+    string State,
+    IReadOnlyList<string> Paths,
+    DateTimeOffset StartedAt,
+    DateTimeOffset? FinishedAt,
+    long FilesScanned,
+    long BytesScanned,
+    long FilesSkipped,
+    int Suspicious,
+    int Malicious,
+    string? CurrentPath,
+    string? Message,
+    IReadOnlyList<DetectionInfo> Detections);
+
+/// <summary>Scan history.</summary>
+public sealed record ScanHistoryResult(IReadOnlyList<ScanJobInfo> Jobs);
+
+/// <summary>Full detail for one scan job.</summary>
+public sealed record ScanReport(
+    long Id,
+    string Label,
+    string State,
+    IReadOnlyList<string> Paths,
+    DateTimeOffset StartedAt,
+    DateTimeOffset? FinishedAt,
+    long FilesScanned,
+    long BytesScanned,
+    long FilesSkipped,
+    int Suspicious,
+    int Malicious,
+    string? CurrentPath,
+    string? Message,
+    IReadOnlyList<DetectionInfo> Detections);
+
+/// <summary>Quarantined item projection.</summary>
+public sealed record QuarantineListResult(IReadOnlyList<QuarantineItemInfo> Items);
+
+/// <summary>Generic action result.</summary>
+public sealed record ActionResult(bool Success);
+
+// ── Source Generation ─────────────────────────────────────────────
+
+/// <summary>
+/// Source-generated JSON serializer context for scan contracts.
+/// </summary>
+[JsonSourceGenerationOptions(
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    WriteIndented = false)]
+[JsonSerializable(typeof(ScanStartParams))]
+[JsonSerializable(typeof(ScanStartResult))]
+[JsonSerializable(typeof(JobIdParams))]
+[JsonSerializable(typeof(IdParams))]
+[JsonSerializable(typeof(LimitParams))]
+[JsonSerializable(typeof(ScanJobInfo))]
+[JsonSerializable(typeof(ScanHistoryResult))]
+[JsonSerializable(typeof(ScanReport))]
+[JsonSerializable(typeof(QuarantineListResult))]
+[JsonSerializable(typeof(ActionResult))]
+[JsonSerializable(typeof(List<string>))]
+public sealed partial class ScanJsonContext : JsonSerializerContext;

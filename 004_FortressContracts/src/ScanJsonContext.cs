@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Fortress.Contracts;
+
+[JsonSourceGenerationOptions(
+    WriteIndented = false,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+)]
+[JsonSerializable(typeof(ScanStartParams))]
+[JsonSerializable(typeof(ScanStartResult))]
+[JsonSerializable(typeof(JobIdParams))]
+[JsonSerializable(typeof(IdParams))]
+[JsonSerializable(typeof(LimitParams))]
+[JsonSerializable(typeof(ScanJobInfo))]
+[JsonSerializable(typeof(ScanHistoryResult))]
+[JsonSerializable(typeof(ScanReport))]
+[JsonSerializable(typeof(QuarantineListResult))]
+[JsonSerializable(typeof(ActionResult))]
+[JsonSerializable(typeof(List<string>))]
+public sealed partial class ScanJsonContext : JsonSerializerContext;
