@@ -10,40 +10,22 @@ namespace Fortress.Contracts;
 // round-trip via CloudJsonContext below.
 
 /// <summary>The merged per-device policy delivered by the cloud (Zod: policySchema).
-/// Heartbeat/usb are enforcement intent.</summary>
+/// Heartbeat/usb are enforcement intent.
+/// JSON property names are pinned by attributes, so renaming a parameter keeps the wire format.
+/// Telemetry is a plain string and is not checked here; pass it through TelemetryLevels.IsValid.
+/// </summary>
 public sealed record CloudPolicy(
     [property: JsonPropertyName("version")] int Version = 0,
     [property: JsonPropertyName("realtimeRequired")] bool RealtimeRequired = false,
-    [property: JsonPropertyName("usbMode")] string UsbMode = "Restricted",
+    [property: JsonPropertyName("usbMode")] string? UsbMode = null,
     [property: JsonPropertyName("telemetry")] string? Telemetry = null,
     [property: JsonPropertyName("heartbeatMinutes")] int HeartbeatMinutes = 10);
 
 /// <summary>
-/// Code is the only required field; Name and DeviceName stay null and are dropped on serialization
-/// when not given.
-/// </summary>
-public sealed record CloudEnrollParams(
-    [property: JsonPropertyName("code")] string Code,
-    [property: JsonPropertyName("name")] string? Name = null,
-    // Direct OSS CLI only: separates the NEW visible device display name from
-    // the legacy policy/group alias in the other `Name` field.
-    [property: JsonPropertyName("deviceName")] string? DeviceName = null);
-
-/// <summary>
-/// Code and DeviceName are required; only Name may be left out.
-/// </summary>
-public sealed record EnrollRequest(
-    [property: JsonPropertyName("code")] string Code,
-    // Stored friendly name only — never an auth identity.
-    [property: JsonPropertyName("deviceName")] string DeviceName,
-    [property: JsonPropertyName("os")] string Os,
-    // Policy/group name. Optional so older clients remain wire-compatible and
-    // resolve the org Default.
-    [property: JsonPropertyName("name")] string? Name = null);
-
-/// <summary>
 /// DeviceId and Token are what later calls identify the device by; ClientName may be null and is
 /// then omitted from output.
+/// The reply carries the device's policy inline, so enrolment yields the initial settings without a
+/// separate fetch.
 /// </summary>
 public sealed record EnrollResponse(
     [property: JsonPropertyName("deviceId")] Guid DeviceId,
@@ -52,35 +34,10 @@ public sealed record EnrollResponse(
     [property: JsonPropertyName("policy")] CloudPolicy Policy);
 
 /// <summary>
-/// RealtimeRequired and Drift default to null and, with WhenWritingNull in CloudJsonContext, are
-/// left off the wire entirely, so a heartbeat without them stays identical to what older servers
-/// expect.
-/// </summary>
-public sealed record HeartbeatRequest(
-    [property: JsonPropertyName("token")] string Token,
-    [property: JsonPropertyName("policyVersion")] int PolicyVersion,
-    [property: JsonPropertyName("modules")] IReadOnlyList<ModuleState> Modules,
-    [property: JsonPropertyName("realtimeRequired")] bool? RealtimeRequired = null,
-    [property: JsonPropertyName("drift")] IReadOnlyList<string>? Drift = null);
-
-/// <summary>
-/// Id and State are plain strings; the allowed values are not checked in this type.
-/// </summary>
-public sealed record ModuleState(
-    [property: JsonPropertyName("id")] string Id,
-    [property: JsonPropertyName("state")] string State);
-
-/// <summary>
-/// PolicyVersion is the server's current version; comparing it with the version sent lets the agent
-/// see a newer policy is waiting without fetching it on every beat.
-/// </summary>
-public sealed record HeartbeatResponse(
-    [property: JsonPropertyName("policyVersion")] int PolicyVersion,
-    [property: JsonPropertyName("serverTime")] DateTimeOffset ServerTime);
-
-/// <summary>
 /// Version names the policy the results apply to, so the server can match them to what it delivered
 /// rather than to whatever is current.
+/// Version is the policy version the agent applied; Results holds one entry per item, and Detail
+/// accompanies both outcomes.
 /// </summary>
 public sealed record PolicyAppliedRequest(
     [property: JsonPropertyName("version")] int Version,
@@ -97,6 +54,8 @@ public sealed record PolicyItemResult(
 /// <summary>
 /// Detections defaults to null and is then omitted on the wire, so a report with only Counters
 /// stays as small as before detections were added.
+/// Counters map names to long totals; JSON object keys must be unique, so each counter appears
+/// once.
 /// </summary>
 public sealed record TelemetryRequest(
     [property: JsonPropertyName("level")] string Level,
@@ -118,6 +77,7 @@ public sealed record TelemetryDetection(
 /// <summary>
 /// Dropped is optional and omitted when null, so its absence is not an error; Accepted alone
 /// reports the outcome.
+/// Dropped is a string, not a count, so it must not be parsed as a number.
 /// </summary>
 public sealed record TelemetryResponse(
     [property: JsonPropertyName("accepted")] bool Accepted,
@@ -143,7 +103,10 @@ public sealed record WebCheckResult(
     [property: JsonPropertyName("reason")] string? Reason = null,
     [property: JsonPropertyName("pro")] bool Pro = false);
 
-/// <summary>Cloud enrollment/sync state — status.get `cloud`.</summary>
+/// <summary>Cloud enrollment/sync state — status.get `cloud`.
+/// Status snapshot; Compliant, Drift, CheckedAt and Locks default to null so payloads without those
+/// keys still deserialize, and null there means not reported rather than empty.
+/// </summary>
 public sealed record CloudAgentStatus(
     [property: JsonPropertyName("enrolled")] bool Enrolled,
     [property: JsonPropertyName("server")] string? Server = null,
@@ -160,23 +123,3 @@ public sealed record CloudAgentStatus(
     [property: JsonPropertyName("drift")] IReadOnlyList<string>? Drift = null,
     [property: JsonPropertyName("checkedAt")] DateTimeOffset? CheckedAt = null,
     [property: JsonPropertyName("locks")] IReadOnlyList<string>? Locks = null);
-
-/// <summary>Source-generated serialization metadata for the cloud protocol and
-/// local-mirror types.</summary>
-[JsonSourceGenerationOptions(
-    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
-[JsonSerializable(typeof(CloudPolicy))]
-[JsonSerializable(typeof(EnrollRequest))]
-[JsonSerializable(typeof(EnrollResponse))]
-[JsonSerializable(typeof(HeartbeatRequest))]
-[JsonSerializable(typeof(HeartbeatResponse))]
-[JsonSerializable(typeof(PolicyAppliedRequest))]
-[JsonSerializable(typeof(TelemetryRequest))]
-[JsonSerializable(typeof(TelemetryResponse))]
-[JsonSerializable(typeof(CloudError))]
-[JsonSerializable(typeof(CloudEnrollParams))]
-[JsonSerializable(typeof(CloudAgentStatus))]
-[JsonSerializable(typeof(List<PolicyItemResult>))]
-[JsonSerializable(typeof(List<string>))]
-public sealed partial class CloudJsonContext : JsonSerializerContext;

@@ -2,6 +2,10 @@ namespace Fortress.Contracts
 {
     using System.Text.Json.Serialization;
 
+    /// <summary>
+    /// Source-generated JSON context for the defense contracts. Properties whose
+    /// value is null are omitted when writing.
+    /// </summary>
     [JsonSourceGenerationOptions(DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
     [JsonSerializable(typeof(DefenseStatus))]
     [JsonSerializable(typeof(ProtectedSitesParams))]

@@ -10,6 +10,16 @@ public sealed record ProtectedSitesParams(
     [property: JsonPropertyName("sites")] IReadOnlyList<string> Sites);
 
 // Ransomware shield snapshot.
+/// <summary>Ransomware protection state and vault statistics.</summary>
+/// <param name="Canaries">The number of canary files deployed.</param>
+/// <param name="ProtectedFolders">The folders under protection.</param>
+/// <param name="VaultFiles">The number of files held in the vault.</param>
+/// <param name="VaultVersions">The number of file versions held in the vault.</param>
+/// <param name="VaultBytes">The total size of the vault in bytes.</param>
+/// <param name="VaultQuotaBytes">The vault size quota in bytes.</param>
+/// <param name="Lockdown">Whether lockdown is in effect.</param>
+/// <param name="Attacks">The number of attacks detected.</param>
+/// <param name="Active">Whether ransomware protection is active.</param>
 public sealed record RansomwareInfo(
     [property: JsonPropertyName("canaries")] int Canaries,
     [property: JsonPropertyName("protectedFolders")] IReadOnlyList<string> ProtectedFolders,

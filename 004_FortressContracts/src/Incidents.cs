@@ -36,7 +36,7 @@ public sealed record IncidentItemInfo(
     [property: JsonPropertyName("verdict")] string Verdict,
     [property: JsonPropertyName("severity")] string Severity,
     [property: JsonPropertyName("pid")] int Pid,
-    [property: JsonPropertyName("path")] string Path,
+    [property: JsonPropertyName("path")] string? Path,
     [property: JsonPropertyName("detail")] string Detail,
     [property: JsonPropertyName("action")] string Action,
     [property: JsonPropertyName("time")] DateTimeOffset Time,

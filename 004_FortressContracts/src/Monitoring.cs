@@ -53,6 +53,7 @@ public sealed record MonitorListResult(
     bool IsAdministrator);
 
 /// <summary>
+/// One running copy as sent over JSON.
 /// Null ParentName and CommandLine are left out of the JSON. Zero pids and false flags are still
 /// written, because only nulls are omitted.
 /// </summary>
@@ -70,6 +71,7 @@ public sealed record MonitorInstance(
     string? CommandLine);
 
 /// <summary>
+/// All copies found under one key.
 /// Asks for every process of the program row with <see cref="Key"/>.
 /// The result carries no aggregates; sum the instances yourself if you
 /// want totals.
@@ -91,6 +93,7 @@ public sealed record MonitorDetailsResult(
 public sealed record MonitorCloseParams(string Key, int Pid = 0);
 
 /// <summary>
+/// Outcome of a close request, reported as counts with a message.
 /// Closed and Skipped are always written, even when zero, because the context omits only null
 /// values.
 /// </summary>

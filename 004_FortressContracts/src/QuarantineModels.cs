@@ -31,9 +31,11 @@ public sealed record QuarantineItem(
     [property: JsonPropertyName("rescanAt")] DateTimeOffset? RescanAt = null);
 
 /// <summary>Result of a quarantine list query.</summary>
+/// <summary>Quarantined item projection.</summary>
 public sealed record QuarantineListResult(
     [property: JsonPropertyName("items")] IReadOnlyList<QuarantineItem> Items);
 
+/// <summary>Generic action result.</summary>
 /// <summary>Result of a quarantine restore/delete. <c>Ok</c> false
 /// carries a human-readable reason in <c>Message</c>.</summary>
 public sealed record ActionResult(

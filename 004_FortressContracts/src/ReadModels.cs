@@ -20,6 +20,9 @@ public sealed record DefenseStatus(
 
 /// <summary>A quarantined file that can be restored, as listed by
 /// `ListRestoreCandidates`.</summary>
+/// <param name="Path">The path of the candidate file.</param>
+/// <param name="Size">The size of the file snapshot in bytes.</param>
+/// <param name="VersionTime">The timestamp when this version snapshot was created.</param>
 public sealed record RestoreCandidate(
     [property: JsonPropertyName("path")] string Path,
     [property: JsonPropertyName("size")] long Size,

@@ -2,27 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Fortress.Contracts;
 
-// ── Params ────────────────────────────────────────────────────────
-
-/// <summary>Parameters for scan.start.</summary>
-public sealed record ScanStartParams(
-    IReadOnlyList<string> Paths,
-    string? Label = null);
-
-/// <summary>Parameters for job-scoped methods (status, cancel).</summary>
-public sealed record JobIdParams(long Id);
-
-/// <summary>Parameters for a numeric ID (quarantine restore/delete).</summary>
-public sealed record IdParams(long Id);
-
-/// <summary>Parameters for scan.history.</summary>
-public sealed record LimitParams(int Limit = 100);
-
-// ── Results ───────────────────────────────────────────────────────
-
-/// <summary>Result of scan.start — the new job ID.</summary>
-public sealed record ScanStartResult(long Id);
-
 /// <summary>Queued or running scan job projection.</summary>
 public sealed record ScanJobInfo(
     long Id,
@@ -59,12 +38,6 @@ public sealed record ScanReport(
     string? CurrentPath,
     string? Message,
     IReadOnlyList<DetectionInfo> Detections);
-
-/// <summary>Quarantined item projection.</summary>
-public sealed record QuarantineListResult(IReadOnlyList<QuarantineItemInfo> Items);
-
-/// <summary>Generic action result.</summary>
-public sealed record ActionResult(bool Success);
 
 // ── Source Generation ─────────────────────────────────────────────
 

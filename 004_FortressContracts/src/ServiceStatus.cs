@@ -20,3 +20,32 @@ public sealed record ServiceStatus(
     [property: JsonPropertyName("engines")] IReadOnlyList<EngineInfo>? Engines = null,
     [property: JsonPropertyName("signatures")] int Signatures = 0,
     [property: JsonPropertyName("policyLocks")] IReadOnlyList<string>? PolicyLocks = null);
+
+/// <summary>
+/// The SQLite database as the service last checked it, reported inside the service status as "database".
+/// </summary>
+public sealed record DatabaseStatus(
+    [property: JsonPropertyName("path")] string Path,
+    [property: JsonPropertyName("schemaVersion")] int SchemaVersion,
+    [property: JsonPropertyName("journalMode")] string JournalMode,
+    [property: JsonPropertyName("healthy")] bool Healthy,
+    [property: JsonPropertyName("integrityCheckedAt")] DateTimeOffset? IntegrityCheckedAt,
+    [property: JsonPropertyName("recoveredFromCorruption")] bool RecoveredFromCorruption,
+    [property: JsonPropertyName("sizeBytes")] long SizeBytes);
+
+/// <summary>
+/// One protection module and its state, one of <see cref="ModuleStates"/>.
+/// </summary>
+public sealed record ModuleStatus(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("state")] string State,
+    [property: JsonPropertyName("detail")] string? Detail = null);
+
+/// <summary>
+/// One scan engine and whether it can analyse right now.
+/// </summary>
+public sealed record EngineInfo(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("available")] bool Available,
+    [property: JsonPropertyName("detail")] string Detail);
