@@ -39,6 +39,54 @@ public sealed class AmsiEngine : IScanEngine, IDisposable
     public string DisplayName => "Antivirus de Windows (AMSI)";
     public EngineHealth Health { get; }
 
+    /// <summary>Solape entre trozos: una firma partida entre dos trozos se ve entera en uno de ellos.</summary>
+    private const int Overlap = 64 * 1024;
+
+    public IReadOnlyList<Finding> Scan(ScanItem item, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(item);
+        if (!Health.Available || _disposed)
+            return Array.Empty<Finding>();
+
+        // Una sesión agrupa los trozos de un mismo archivo; sin sesión AMSI analiza igual.
+        if (Amsi.OpenSession(_context, out var session) != 0)
+            session = 0;
+        try
+        {
+            var content = item.Content;
+            for (var offset = 0; ; offset += MaxBytes - Overlap)
+            {
+                ct.ThrowIfCancellationRequested();
+                var chunk = content.Slice(offset, Math.Min(MaxBytes, content.Length - offset));
+                int result;
+                unsafe
+                {
+                    fixed (byte* p = chunk.Span)
+                    {
+                        var hr = Amsi.ScanBuffer(_context, p, (uint)chunk.Length, item.Path, session, out result);
+                        if (hr != 0)
+                            throw new InvalidOperationException($"AMSI no pudo analizar (0x{hr:X8}).");
+                    }
+                }
+                if (result >= Amsi.ResultDetected)
+                {
+                    return new[]
+                    {
+                        new Finding(Id, "Detectado por el antivirus de Windows", Verdict.Malicious, Severity.High,
+                            "El antivirus instalado en Windows (AMSI) lo reconoce como malicioso."),
+                    };
+                }
+                if (offset + chunk.Length >= content.Length)
+                    return Array.Empty<Finding>();
+            }
+        }
+        finally
+        {
+            if (session != 0)
+                Amsi.CloseSession(_context, session);
+        }
+    }
+
     public void Dispose()
     {
         // Uninitialize only a context that was actually obtained, and only once; later Dispose

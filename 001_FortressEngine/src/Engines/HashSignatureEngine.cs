@@ -29,11 +29,11 @@ public sealed class HashSignatureEngine : IScanEngine
             ? Array.Empty<Finding>()
             : new[] {
                 new Finding(
-                    Engine: Id,
-                    Threat: threat,
+                    EngineId: Id,
+                    Name: threat,
                     Verdict: Verdict.Malicious,
                     Severity: Severity.High,
-                    Description: "La huella SHA-256 coincide con una amenaza conocida.")
+                    Detail: "La huella SHA-256 coincide con una amenaza conocida.")
             };
     }
 }

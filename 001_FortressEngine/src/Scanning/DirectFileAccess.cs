@@ -1,5 +1,16 @@
 namespace Fortress.Engine.Scanning;
 
+/// <summary>El acceso a los archivos que usan el análisis, la cuarentena y la bóveda: el disco real o el de quien pide.</summary>
+public interface IFileAccess
+{
+    FileStream OpenRead(string path);
+    FileAttributes GetAttributes(string path);
+    IEnumerable<FileSystemInfo> List(string directory);
+    void Delete(string path);
+    void CreateNew(string path, ReadOnlySpan<byte> content);
+    void Move(string source, string destination);
+}
+
 /// <summary>El disco real, sin intermediarios.</summary>
 public sealed class DirectFileAccess : IFileAccess
 {

@@ -78,7 +78,7 @@ public sealed class UsbGuard(FileScanner scanner, Func<IEnumerable<UsbVolume>>? 
         {
             var r = _scanner.Scan(path, DirectFileAccess.Instance, ct);
             // Oversized files go to Skipped and not to Files.
-            if (r.Status == FileScanStatus.TooLarge) { skipped++; continue; }
+            if (r.Status == FileScanStatus.Skipped) { skipped++; continue; }
             files++;
             if (r.Verdict != Verdict.Clean) detections.Add(r);
         }
