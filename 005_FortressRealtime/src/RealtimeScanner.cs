@@ -272,7 +272,7 @@ public sealed class RealtimeScanner : IDisposable
             parts.Add(_terminator.Terminate(p.Pid, r.Path).Message);
         }
 
-        if (r.Status != FileScanStatus.Clean || r.Sha256 is null)
+        if (r.Status != FileScanStatus.Scanned || r.Sha256 is null)
         {
             // El archivo no se pudo leer entero: no se puede apartar.
             parts.Add("Otro antivirus lo bloqueó: no se pudo apartar.");

@@ -271,7 +271,7 @@ public sealed class RealtimeSupervisor : IDisposable
             // are recorded without action.
             if (alert.Kill && alert.Verdict == Verdict.Malicious)
             {
-                var r = _terminator.Terminate(alert.Pid, alert.Image);
+                var r = _terminator.Terminate(alert.Pid, alert.ImagePath);
                 action = r.Terminated ? "terminated" : "terminate_failed";
                 message = r.Message;
             }
@@ -282,7 +282,7 @@ public sealed class RealtimeSupervisor : IDisposable
                 _recentAlerts.TryDequeue(out _);
             }
             Record(new IncidentItem("behavior", alert.Title, alert.Verdict, alert.Severity,
-                alert.Pid, alert.Image, alert.Detail, action + ": " + message, alert.Time));
+                alert.Pid, alert.ImagePath, alert.Detail, action + ": " + message, alert.Time));
         }
 
         Observed?.Invoke(e);
@@ -302,13 +302,13 @@ public sealed class RealtimeSupervisor : IDisposable
         // Pid 0 means the process is unknown, and nothing is closed in that case.
         if (alert.Kill && alert.Verdict == Verdict.Malicious && alert.Pid > 0)
         {
-            var r = _terminator.Terminate(alert.Pid, alert.Image);
+            var r = _terminator.Terminate(alert.Pid, alert.ImagePath);
             action = (r.Terminated ? "terminated" : "terminate_failed") + ": "
                 + r.Message + (extraAction is null ? "" : " " + extraAction);
         }
 
         Record(new IncidentItem(kind, alert.Title, alert.Verdict, alert.Severity, alert.Pid,
-            path ?? alert.Image, alert.Detail, action, alert.Time));
+            path ?? alert.ImagePath, alert.Detail, action, alert.Time));
     }
 
     /// <summary>La tabla de procesos observados.</summary>

@@ -7,7 +7,7 @@ namespace Fortress.Engine.Native;
 /// Authenticode check of a file through WinVerifyTrust, on the handle the scanner already holds,
 /// so the file that is checked is the one that was read.
 /// </summary>
-internal static partial class WinTrust
+public static partial class WinTrust
 {
     /// <summary>WINTRUST_ACTION_GENERIC_VERIFY_V2.</summary>
     private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");

@@ -84,7 +84,7 @@ public sealed class NetworkGuard
         _raise(new BehaviorAlert("net-pago", $"Abriste {site} en {browser}", Verdict.Trusted, Severity.Info,
             Pid: q.Pid, ImagePath: process.ImagePath,
             Detail: $"{site} está en tus sitios protegidos. Para pagar o entrar a tu cuenta, ábrelo en «Pago seguro»: " +
-                    "ahí nadie puede grabar ni ver la ventana.", ToSelf: false, q.Time),
+                    "ahí nadie puede grabar ni ver la ventana.", Kill: false, q.Time),
             null, "site: " + site);
     }
 
@@ -124,7 +124,7 @@ public sealed class NetworkGuard
         var process = _process(c.Pid);
         _raise(new BehaviorAlert("net-ip", "Conexión a una dirección peligrosa", Verdict.Blocked, Severity.High,
             Pid: c.Pid, ImagePath: process?.ImagePath,
-            Detail: $"{process?.Name ?? $"pid {c.Pid}"} se conectó a {c.RemoteAddress}:{c.RemotePort}, que está en la lista de amenazas.", ToSelf: false, c.Time),
+            Detail: $"{process?.Name ?? $"pid {c.Pid}"} se conectó a {c.RemoteAddress}:{c.RemotePort}, que está en la lista de amenazas.", Kill: false, c.Time),
             null, "blocked: " + string.Join(" ", actions));
     }
 
@@ -156,7 +156,7 @@ public sealed class NetworkGuard
             : "none: Firewall no disponible: solo se avisa.";
         _raise(new BehaviorAlert("net-dns", "Sitio peligroso", Verdict.Blocked, Severity.High,
             Pid: q.Pid, ImagePath: process?.ImagePath,
-            Detail: $"{process?.Name ?? $"pid {q.Pid}"} buscó «{q.Name}», que está en la lista de sitios peligrosos ({entry}).", ToSelf: false, q.Time),
+            Detail: $"{process?.Name ?? $"pid {q.Pid}"} buscó «{q.Name}», que está en la lista de sitios peligrosos ({entry}).", Kill: false, q.Time),
             null, action);
     }
 

@@ -23,7 +23,7 @@ public sealed class DisguisedExecutableRule : IBehaviorRule
             ? new(Id, "Programa disfrazado de documento",
                 Engine.Verdict.Blocked, Engine.Severity.Certain, p.Pid, path,
                 $"Se abrió «{Path.GetFileName(path)}»: tiene doble extensión para parecer un documento.",
-                SmartScreenChecked: false, p.Time)
+                Kill: false, p.Time)
             : null;
 }
 
@@ -52,7 +52,7 @@ public sealed class StartupPersistenceRule : IBehaviorRule
         return new(Id, "Programa agregado al inicio de Windows",
             Engine.Verdict.Blocked, Engine.Severity.High, f.Pid ?? 0, ImagePath: null,
             $"Se agregó «{Path.GetFileName(f.Path)}» a la carpeta de Inicio: arrancará solo con Windows.",
-            SmartScreenChecked: false, f.Time);
+            Kill: false, f.Time);
     }
 }
 
@@ -160,6 +160,6 @@ public sealed class MassFileChangeRule : IBehaviorRule
             Engine.Verdict.Blocked, Engine.Severity.Certain, Math.Max(pid, 0),
             pid > 0 ? ctx?.Processes.Get(pid)?.ImagePath : null,
             $"{name} cambió {count} documentos tuyos en {(int)_window.TotalSeconds} s ({cifradas} con la extensión cambiada).",
-            SmartScreenChecked: false, f.Time);
+            Kill: false, f.Time);
     }
 }

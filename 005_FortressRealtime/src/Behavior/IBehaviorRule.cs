@@ -12,5 +12,5 @@ public interface IBehaviorRule
     /// Returns null when the event tells nothing; a rule may keep state across calls and is called
     /// with events from any source.
     /// </summary>
-    BehaviorAlert Evaluate(ActivityEvent e, BehaviorContext ctx);
+    BehaviorAlert? Evaluate(ActivityEvent e, BehaviorContext ctx);
 }
