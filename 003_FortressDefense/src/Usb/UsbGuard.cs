@@ -47,7 +47,7 @@ public sealed class UsbGuard(FileScanner scanner, Func<IEnumerable<UsbVolume>>? 
             foreach (var v in volumes.Where(v => !known.Contains(v.Root)))
             {
                 // The mode is read per drive, so a policy change applies to the next drive found.
-                var report = mode() == UsbMode.Allow
+                var report = mode() == UsbMode.Off
                     ? new UsbScanReport(v, 0, 0, Array.Empty<FileScanResult>(),
                         new[] { "Modo «Permitir»: no se analizó." }, DateTimeOffset.UtcNow)
                     : ScanVolume(v, ct);
@@ -137,7 +137,7 @@ public sealed class UsbGuard(FileScanner scanner, Func<IEnumerable<UsbVolume>>? 
     public static void WritePolicy(UsbMode mode)
     {
         using var k = Registry.LocalMachine.CreateSubKey(PolicyKey, writable: true)!;
-        // Allow writes all three values as 0 rather than deleting them.
+        // Off writes all three values as 0 rather than deleting them.
         k.SetValue("Deny_Read", mode == UsbMode.Block ? 1 : 0, RegistryValueKind.DWord);
         k.SetValue("Deny_Write", mode is UsbMode.Block or UsbMode.ReadOnly ? 1 : 0, RegistryValueKind.DWord);
         k.SetValue("Deny_Execute", mode == UsbMode.Block ? 1 : 0, RegistryValueKind.DWord);
