@@ -61,7 +61,7 @@ public sealed class QuarantineStore
 
     /// <summary>Quarantine a file: read it, encrypt it into the store, remove the original.</summary>
     public long Quarantine(string path, string expectedSha256, string threat, IFileAccess access,
-        string userSid, long? jobId, long? detectionId, string source = "scan")
+        string userSid, long? jobId = null, long? detectionId = null, string source = "scan")
     {
         ArgumentNullException.ThrowIfNull(access);
 
@@ -138,7 +138,7 @@ public sealed class QuarantineStore
     /// A null userSid lists every held item. Otherwise it lists the user's items plus those
     /// recorded under S-1-1-0.
     /// </summary>
-    public IReadOnlyList<(QuarantineItem Item, string UserSid)> List(string? userSid)
+    public IReadOnlyList<(QuarantineItem Item, string UserSid)> List(string? userSid = null)
     {
         using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();

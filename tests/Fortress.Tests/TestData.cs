@@ -1,0 +1,36 @@
+using Fortress.Core;
+using Fortress.Core.Storage;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Fortress.Tests;
+
+/// <summary>A temp data folder with its database initialised, as Program.cs prepares it.</summary>
+public sealed class TestData : IDisposable
+{
+    public TestData()
+    {
+        Paths = new FortressPaths(Directory.CreateTempSubdirectory("fortress-core-").FullName);
+        Paths.EnsureCreated(false);
+        Database = new FortressDatabase(Paths, NullLogger<FortressDatabase>.Instance);
+        Database.Initialize();
+        Events = new EventStore(Database);
+        Settings = new SettingsStore(Database);
+    }
+
+    public FortressPaths Paths { get; }
+    public FortressDatabase Database { get; }
+    public EventStore Events { get; }
+    public SettingsStore Settings { get; }
+
+    public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+
+    /// <summary>A folder of its own under the data root's parent, so scans of it are not excluded.</summary>
+    public string Folder(string name) => Directory.CreateDirectory(Path.Combine(Paths.Root + "-" + name)).FullName;
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        foreach (var d in Directory.GetDirectories(Path.GetDirectoryName(Paths.Root)!, Path.GetFileName(Paths.Root) + "*"))
+            Directory.Delete(d, true);
+    }
+}
