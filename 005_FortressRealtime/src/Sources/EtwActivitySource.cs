@@ -24,7 +24,7 @@ public sealed class EtwActivitySource(string sessionName) : IActivitySource
         ArgumentNullException.ThrowIfNull(emit);
 
         // Sin administrador no hay sesión del kernel; se dice antes de lanzar el hilo.
-        if (TraceEventSession.IsElevated() != true)
+        if (!OperatingSystem.IsWindows() || TraceEventSession.IsElevated() != true)
             throw new SourceUnavailableException("Ver programas y archivos desde el núcleo solo funciona con el programa instalado (o abierto como administrador).");
 
         // Process() no vuelve hasta que se para la sesión: todo en un hilo propio.

@@ -122,7 +122,7 @@ public sealed class ResourceMonitor
 
         // The total is capped at 100 because rounding and per-process clamping can push the sum of
         // per-process values past 100.
-        var measured = new Fortress.Contracts.MonitorTotals(Cpu: Math.Round(Math.Min(100, items.Sum(i => i.Cpu)), 1), Memory: used, Available: available, Io: items.Sum(i => i.Io), Processes: items.Count, Cores: Cores, Seconds: Math.Round(seconds, 2));
+        var measured = new Fortress.Contracts.MonitorTotals(CpuPercent: Math.Round(Math.Min(100, items.Sum(i => i.Cpu)), 1), MemoryUsed: used, MemoryTotal: used + available, IoBytesPerSecond: items.Sum(i => i.Io), Processes: items.Count, Cores: Cores, SampleSeconds: Math.Round(seconds, 2));
 
         // This sample becomes the baseline for the next one. It is keyed by PID only; the
         // CreateTime check in the loop catches reused PIDs.
@@ -312,7 +312,7 @@ public sealed class ResourceMonitor
         return new Fortress.Contracts.MonitorListResult(
             Totals: sample.Totals,
             Programs: top,
-            Elevated: who.IsAdministrator
+            IsAdministrator: who.IsAdministrator
         );
     }
 
@@ -370,27 +370,27 @@ public sealed class ResourceMonitor
 
         return new Fortress.Contracts.MonitorProgram(
             Key: key,
-            Name: name,
-            Title: title,
+            Exe: name,
+            Name: title,
             What: what,
             IfClosed: ifClosed,
             Category: category,
             Advice: advice,
-            InCatalog: known is not null,
-            Instances: items.Count,
+            Known: known is not null,
+            Count: items.Count,
             CpuPercent: Math.Round(items.Sum(i => i.Cpu), 1),
             MemoryBytes: items.Sum(i => i.P.PrivateMemory),
             IoBytesPerSecond: items.Sum(i => i.Io),
             Owner: owners.Count == 1 ? owners[0] : "Varias cuentas",
-            FromYou: mine,
+            Mine: mine,
             CanClose: reasons.Any(b => b is null),
-            CantCloseReason: reasons.All(b => b is not null) ? reasons[0] : null,
+            CloseBlocked: reasons.All(b => b is not null) ? reasons[0] : null,
             Flag: flag,
-            FlagReason: flagReason,
+            FlagText: flagReason,
             Path: path,
             Company: facts?.Company,
             Description: facts?.Description,
-            Signed: facts?.Signed
+            HasSignature: facts?.Signed
         );
     }
 
@@ -464,7 +464,7 @@ public sealed class ResourceMonitor
                     ParentName: byPid.TryGetValue(i.P.ParentPid, out var parent)
                         && parent.P.CreateTime <= i.P.CreateTime ? parent.P.Name : null,
                     CpuPercent: Math.Round(i.Cpu, 1),
-                    CpuPercentLifetime: alive.TotalSeconds > 1
+                    AverageCpuPercent: alive.TotalSeconds > 1
                         ? Math.Round(i.P.CpuTime / 1e7 / alive.TotalSeconds / Cores * 100, 1) : 0,
                     MemoryBytes: i.P.PrivateMemory,
                     Started: ProcessSnapshot.ToDate(i.P.CreateTime),
@@ -493,7 +493,7 @@ public sealed class ResourceMonitor
             .Where(i => KeyOf(i.Info.Path, i.P.Name) == key && (pid == 0 || i.P.Pid == pid))
             .ToList();
         if (candidates.Count == 0)
-            return new Fortress.Contracts.MonitorCloseResult(ClosedCount: 0, SkippedCount: 0, Message: "Ese programa ya no está abierto.");
+            return new Fortress.Contracts.MonitorCloseResult(Closed: 0, Skipped: 0, Message: "Ese programa ya no está abierto.");
 
         var name = ProgramCatalog.Lookup(candidates[0].P.Name)?.Name
             ?? Path.GetFileNameWithoutExtension(candidates[0].P.Name);
@@ -526,7 +526,7 @@ public sealed class ResourceMonitor
             _ => $"Se cerraron {closed} procesos de {name}; {skipped} no se pudieron ({why})."
         };
 
-        return new MonitorCloseResult(ClosedCount: closed, SkippedCount: skipped, Message: text);
+        return new MonitorCloseResult(Closed: closed, Skipped: skipped, Message: text);
     }
 
     private static readonly TimeSpan StuckAfter = TimeSpan.FromMinutes(10);

@@ -241,7 +241,7 @@ public sealed class RealtimeHost : IHostedService, IDisposable
     {
         // IsElevated returns a nullable bool. Comparing with == true treats an unknown result as
         // not elevated.
-        var hasKernelRights = Microsoft.Diagnostics.Tracing.Session.TraceEventSession.IsElevated() == true;
+        var hasKernelRights = OperatingSystem.IsWindows() && Microsoft.Diagnostics.Tracing.Session.TraceEventSession.IsElevated() == true;
 
         List<IActivitySource> sources =
         [
