@@ -145,7 +145,7 @@ public sealed class WorldIntelHost : IHostedService, IDisposable
     {
         // An unknown or null country code gives all nulls, and callers use that to drop the point.
         if (cc is null || !Countries.All.TryGetValue(cc, out var pt)) return (null, null, null);
-        return (pt.name, pt.lat, pt.lon);
+        return (pt.Name, pt.Lat, pt.Lon);
     }
 
     /// <summary>Real sources, simulated targets.</summary>
@@ -174,8 +174,8 @@ public sealed class WorldIntelHost : IHostedService, IDisposable
             // A target missing from the country table drops the arc rather than drawing it to
             // nowhere.
             if (!Countries.All.TryGetValue(target, out var to)) continue;
-            arcs.Add(new WorldArcInfo(a.Ip, a.Type, a.TypeName, a.Country, from.name, from.lat, from.lon,
-                target, to.name, to.lat, to.lon, a.Time));
+            arcs.Add(new WorldArcInfo(a.Ip, a.Type, a.TypeName, a.Country, from.Name, from.Lat, from.Lon,
+                target, to.Name, to.Lat, to.Lon, a.Time));
         }
         // Sorted by time so the output order doesn't depend on the order of the input.
         return arcs.OrderBy(x => x.Time).ToList();
@@ -195,8 +195,8 @@ public sealed class WorldIntelHost : IHostedService, IDisposable
             snap.UpdatedAt, snap.NextUpdateAt, (int)Monitor.Interval.TotalSeconds,
             snap.Reports, snap.UniqueIps, snap.Countries.Count, snap.TimelineStart,
             snap.Timeline.ToList(),
-            snap.Types.Select(t => new WorldTypeInfo(t.Id, t.Name, t.Count)).ToList(),
-            snap.Countries.Select(c => new WorldCountryInfo(c.CC, c.Name, c.Lat, c.Lon, c.Count)).ToList(),
+            snap.Types.Select(t => new WorldTypeInfo(t.Type, t.Name, t.Hits)).ToList(),
+            snap.Countries.Select(c => new WorldCountryInfo(c.Iso2, c.Name, c.Lat, c.Lon, c.Hits)).ToList(),
             snap.Recent.Select(a =>
             {
                 var (nm, lat, lon) = Locate(a.Country);
@@ -229,7 +229,7 @@ public sealed class WorldIntelHost : IHostedService, IDisposable
                         a.ToCountry, toPt.Cc, toPt.Lat.Value, toPt.Lon!.Value, a.Time)
                     : null;
             }).OfType<WorldArcInfo>().ToList(),
-            ArcsTypes: realRanking.Select(t => new WorldTypeInfo(t.Type,
+            ArcTypes: realRanking.Select(t => new WorldTypeInfo(t.Type,
                 AbuseIpdbClient.Types.GetValueOrDefault(t.Type, t.Type), t.Count)).ToList());
 
         // Fallback: when the switch is on but no real targets are configured, the arcs
