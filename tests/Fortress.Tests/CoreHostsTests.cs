@@ -63,6 +63,7 @@ public sealed class CoreHostsTests : IDisposable
         for (var i = 0; i < 50 && !host.WatchingFiles; i++) await Task.Delay(100);
         Assert.True(host.Status().Running);
         Assert.Contains(host.Status().Sources, s => s.Id == "watcher" && s.Running);
+        await Task.Delay(500);
         // Without a licence the defense extension attaches neither the web nor the ransomware guard.
         Assert.Null(_defense.Network);
         Assert.Null(_defense.Guard);
@@ -79,7 +80,9 @@ public sealed class CoreHostsTests : IDisposable
         Assert.Equal("suspicious", item.Verdict);
         var alert = Assert.Single(_incidents.AlertsSince(start));
         Assert.Equal("file", alert.Kind);
-        Assert.Contains(_data.Events.Recent(20), e => e.Category == "realtime" && e.Message.Contains("instalar.ps1"));
+        // The event is written just after the incident.
+        for (var i = 0; i < 20 && !_data.Events.Recent(50).Any(e => e.Category == "realtime" && e.Message.Contains("instalar.ps1")); i++) await Task.Delay(50);
+        Assert.Contains(_data.Events.Recent(50), e => e.Category == "realtime" && e.Message.Contains("instalar.ps1"));
         Assert.True(_incidents.Clear([]) > 0);
         Assert.Empty(_incidents.Recent(10));
 

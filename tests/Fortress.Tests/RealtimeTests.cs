@@ -37,11 +37,15 @@ public sealed class RealtimeTests : IDisposable
         supervisor.Start();
         for (var i = 0; i < 50 && !supervisor.WatchingFiles; i++) await Task.Delay(100);
         Assert.True(supervisor.WatchingFiles);
+        // A source counts as running a moment before its watchers are in place.
+        await Task.Delay(500);
 
         var path = Path.Combine(_dir, "actualizar.ps1");
         await File.WriteAllTextAsync(path, "IEX (New-Object Net.WebClient).DownloadString('http://malo.example/a')");
         for (var i = 0; i < 100 && sink.Items.IsEmpty; i++) await Task.Delay(100);
+        var diag = $"received {supervisor.EventsReceived} scanned {scanner.Scanned} pending {scanner.Pending} skipped {scanner.Skipped} " + string.Join("; ", supervisor.Health.Select(h => $"{h.Id}:{h.Running}:{h.Detail}:{h.Events}"));
         await supervisor.StopAsync();
+        Assert.False(sink.Items.IsEmpty, diag);
 
         var (incident, item) = Assert.Single(sink.Items);
         Assert.Equal("file", item.Kind);

@@ -126,6 +126,8 @@ public sealed class UsbGuard(FileScanner scanner, Func<IEnumerable<UsbVolume>>? 
 
     public static UsbMode ReadPolicy(UsbMode fallback)
     {
+        // Off Windows there is no policy key, which reads like a missing key: the fallback.
+        if (!OperatingSystem.IsWindows()) return fallback;
         using var k = Registry.LocalMachine.OpenSubKey(PolicyKey);
         // Deny_Read is checked first, so Block wins when both values are 1. With no key or
         // non-DWord values the fallback is returned; Deny_Execute is never read.
@@ -136,6 +138,8 @@ public sealed class UsbGuard(FileScanner scanner, Func<IEnumerable<UsbVolume>>? 
 
     public static void WritePolicy(UsbMode mode)
     {
+        // Off Windows there is no policy to write: refused like a write Windows does not allow.
+        if (!OperatingSystem.IsWindows()) throw new UnauthorizedAccessException("La política de memorias USB solo existe en Windows.");
         using var k = Registry.LocalMachine.CreateSubKey(PolicyKey, writable: true)!;
         // Off writes all three values as 0 rather than deleting them.
         k.SetValue("Deny_Read", mode == UsbMode.Block ? 1 : 0, RegistryValueKind.DWord);

@@ -1,0 +1,293 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using Fortress.Contracts;
+using Fortress.Core.Cloud;
+using Fortress.Core.Defense;
+using Fortress.Core.Hosting;
+using Fortress.Core.Intel;
+using Fortress.Core.Ipc;
+using Fortress.Core.Licensing;
+using Fortress.Core.Logging;
+using Fortress.Core.Monitor;
+using Fortress.Core.Quarantine;
+using Fortress.Core.Realtime;
+using Fortress.Core.Scanning;
+using Fortress.Core.Security;
+using Fortress.Core.Storage;
+using Fortress.Core.Updates;
+using Fortress.Defense.Intel;
+using Fortress.Engine;
+using Fortress.Engine.Engines;
+using Fortress.Engine.Scanning;
+using Fortress.Realtime.Response;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Fortress.Tests;
+
+/// <summary>The service's parts joined as Program.cs joins them (console mode, no licence), on a temp data folder.</summary>
+public sealed class TestService : IDisposable
+{
+    public TestData Data { get; } = new();
+    public string Root { get; }
+    public RealtimeHost Realtime { get; }
+    public DefenseHost Defense { get; }
+    public JsonFileLoggerProvider Logs { get; }
+    public RequestDispatcher Dispatcher { get; }
+
+    public static readonly ClientContext Admin = new("S-1-5-21-1-500", true, @"PC\admin");
+    public static readonly ClientContext User = new("S-1-5-21-1-1001", false, @"PC\ana");
+
+    public TestService()
+    {
+        var paths = Data.Paths;
+        var (db, events, settings) = (Data.Database, Data.Events, Data.Settings);
+        Root = Data.Folder("usuario");
+        Logs = new JsonFileLoggerProvider(paths.LogDirectory);
+        var runtime = new ServiceRuntime("1.0.0", "console");
+        var signatures = new SignatureStore(db) { OwnListFile = Path.Combine(paths.Root, "listas", "propias-huellas.txt") };
+        signatures.Load();
+        var repository = new ScanRepository(db);
+        var quarantine = new QuarantineStore(paths, db, NullLogger<QuarantineStore>.Instance, false);
+        IReadOnlyList<IScanEngine> engines =
+        [
+            new HashSignatureEngine(signatures),
+            new YaraXEngine(Path.Combine(AppContext.BaseDirectory, "rules"), timeoutSeconds: 10, Path.Combine(paths.Root, "listas", "reglas")),
+            new AmsiEngine(), new PeAnalyzer(), new ScriptAnalyzer(),
+        ];
+        var scanner = new FileScanner(engines);
+        var jobs = new ScanJobManager(scanner, repository, signatures, quarantine, events, paths, new ScanPolicy(),
+            () => new ScanReportHeader("1.0.0"), NullLogger<ScanJobManager>.Instance);
+        var incidents = new IncidentStore(db, events);
+        var license = new LicenseManager(settings, events, "1.0.0", NullLogger<LicenseManager>.Instance, null, null);
+        Defense = new DefenseHost(new DefenseSettings { ProtectedFolders = () => [Root] }, paths, db, events, incidents, quarantine,
+            scanner, settings, NullLogger<DefenseHost>.Instance)
+        {
+            IsLicensed = () => license.Allows("firewall"),
+            Allows = license.Allows,
+            VaultQuota = () => Editions.VaultBytes(license.Edition),
+        };
+        Realtime = new RealtimeHost(new RealtimeSettings { Roots = [Root] }, scanner, quarantine, incidents, db, events, paths,
+            NullLogger<RealtimeHost>.Instance, [Defense])
+        {
+            IsLicensed = () => true,
+            BehaviorAllowed = () => license.Allows("behavior"),
+            EditionKey = () => license.Edition,
+        };
+        var http = new TestHttp().Client();
+        var world = new WorldIntelHost(new WorldThreatMonitor(Path.Combine(paths.Root, "mundo"), new OpenWorldFeed(http),
+                (url, ct) => http.GetStreamAsync(new Uri(url), ct)),
+            settings, events, host => new WorldArcMonitor(Path.Combine(paths.Root, "mundo"), new AbuseIpdbClient(http), host.Key,
+                () => host.Monitor.RecentIps(500), null, null))
+        { IsLicensed = () => true };
+        var cloud = new CloudAgent(settings, new LocalCloudTarget(Realtime, Defense, quarantine), events, "1.0.0", false,
+            NullLogger<CloudAgent>.Instance);
+        var updater = new ProgramUpdater(settings, events, "1.0.0", null!, null!, Path.Combine(paths.Root, "actualizaciones"), null,
+            () => true, NullLogger<ProgramUpdater>.Instance);
+        Dispatcher = new RequestDispatcher(runtime, db, events, Logs, NullLogger<RequestDispatcher>.Instance,
+            new ScanServices(jobs, quarantine, signatures, engines), new RealtimeServices(Realtime, incidents), Defense, world, cloud,
+            new ResourceMonitor(new ProcessTerminator(), null), license, updater, new PinGuard(settings, events));
+    }
+
+    public async Task<JsonElement> Raw(byte[] frame, ClientContext client)
+    {
+        using var doc = JsonDocument.Parse(await Dispatcher.DispatchAsync(frame, client));
+        return doc.RootElement.Clone();
+    }
+
+    public Task<JsonElement> Call(string method, object? parameters = null, ClientContext? client = null, int version = ProtocolInfo.Version) =>
+        Raw(JsonSerializer.SerializeToUtf8Bytes(new { v = version, id = "7", method, @params = parameters }), client ?? Admin);
+
+    /// <summary>The result of a call that has to succeed.</summary>
+    public async Task<JsonElement> Ok(string method, object? parameters = null, ClientContext? client = null)
+    {
+        var r = await Call(method, parameters, client);
+        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+        return r.GetProperty("result");
+    }
+
+    /// <summary>The error code of a call that has to be refused.</summary>
+    public async Task<string> Refused(string method, object? parameters = null, ClientContext? client = null)
+    {
+        var r = await Call(method, parameters, client);
+        Assert.False(r.GetProperty("ok").GetBoolean(), r.ToString());
+        return r.GetProperty("error").GetProperty("code").GetString()!;
+    }
+
+    public void Dispose()
+    {
+        Realtime.Dispose();
+        Defense.Dispose();
+        Logs.Dispose();
+        Data.Dispose();
+    }
+}
+
+public sealed class DispatcherTests : IDisposable
+{
+    private readonly TestService _s = new();
+
+    public void Dispose() => _s.Dispose();
+
+    [Fact]
+    public async Task AnswersAllFortySevenMethods()
+    {
+        string[] groups = [.. Names(typeof(IpcMethods)), .. Names(typeof(ScanMethods)), .. Names(typeof(DefenseMethods)), .. Names(typeof(RealtimeMethods)),
+            .. Names(typeof(IntelMethods)), .. Names(typeof(MonitorMethods)), .. Names(typeof(LicenseMethods)), .. Names(typeof(PinMethods)),
+            .. Names(typeof(UpdateMethods)), .. Names(typeof(CloudAgentMethods))];
+        Assert.Equal(47, groups.Length);
+        Assert.Equal(groups.Order(), _s.Dispatcher.Names.Order());
+        Assert.Equal("pong", (await _s.Ok("ping")).GetProperty("message").GetString());
+
+        static IEnumerable<string> Names(Type t) => t.GetFields().Where(f => f.IsLiteral && !f.Name.EndsWith("Error", StringComparison.Ordinal))
+            .Select(f => (string)f.GetRawConstantValue()!);
+    }
+
+    [Fact]
+    public async Task StatusGathersRuntimeDatabaseLogsModulesEnginesAndSignatures()
+    {
+        var s = await _s.Ok(IpcMethods.GetStatus);
+        Assert.Equal("1.0.0", s.GetProperty("serviceVersion").GetString());
+        Assert.Equal("console", s.GetProperty("runMode").GetString());
+        Assert.True(s.GetProperty("database").GetProperty("healthy").GetBoolean());
+        Assert.Equal(_s.Logs.CurrentFile, s.GetProperty("logs").GetProperty("currentFile").GetString());
+        Assert.Contains(s.GetProperty("modules").EnumerateArray(), m => m.GetProperty("id").GetString() == "quarantine"
+            && m.GetProperty("state").GetString() == ModuleStates.Active);
+        Assert.Contains(s.GetProperty("engines").EnumerateArray(), e => e.GetProperty("id").GetString() == "yara"
+            && !e.GetProperty("available").GetBoolean());
+        Assert.Equal(1, s.GetProperty("signatures").GetInt32());
+        Assert.Empty(s.GetProperty("policyLocks").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task RecentEventsComeNewestFirst()
+    {
+        _s.Data.Events.Add("info", "prueba", "primero");
+        _s.Data.Events.Add("warning", "prueba", "segundo");
+        var events = (await _s.Ok(IpcMethods.GetRecentEvents, new { limit = 2 })).GetProperty("events");
+        Assert.Equal(["segundo", "primero"], events.EnumerateArray().Select(e => e.GetProperty("message").GetString()));
+    }
+
+    [Fact]
+    public async Task ScanIsFollowedToItsReportAndTheDetectionGoesToQuarantineAndBack()
+    {
+        var eicar = Path.Combine(_s.Root, "eicar.com");
+        File.WriteAllText(eicar, TestData.Eicar);
+        var id = (await _s.Ok(ScanMethods.Start, new { paths = new[] { _s.Root }, label = "Carpeta" })).GetProperty("jobId").GetInt64();
+        JsonElement job = default;
+        for (var i = 0; i < 100; i++)
+        {
+            job = await _s.Ok(ScanMethods.Get, new { jobId = id });
+            if (job.GetProperty("State").GetString() == ScanStates.Completed) break;
+            await Task.Delay(50);
+        }
+        Assert.Equal(ScanStates.Completed, job.GetProperty("State").GetString());
+        var report = await _s.Ok(ScanMethods.Report, new { jobId = id });
+        var detection = Assert.Single(report.GetProperty("Detections").EnumerateArray());
+        Assert.Equal("malicious", detection.GetProperty("verdict").GetString());
+        Assert.Single((await _s.Ok(ScanMethods.History)).GetProperty("Jobs").EnumerateArray());
+
+        Assert.True((await _s.Ok(ScanMethods.QuarantineDetection, new { id = detection.GetProperty("id").GetInt64() })).GetProperty("ok").GetBoolean());
+        Assert.False(File.Exists(eicar));
+        var item = Assert.Single((await _s.Ok(ScanMethods.QuarantineList)).GetProperty("items").EnumerateArray());
+        Assert.Empty((await _s.Ok(ScanMethods.QuarantineList, client: TestService.User)).GetProperty("items").EnumerateArray());
+        await _s.Ok(ScanMethods.QuarantineRestore, new { id = item.GetProperty("id").GetInt64() });
+        Assert.Equal(TestData.Eicar, File.ReadAllText(eicar));
+    }
+
+    [Fact]
+    public async Task RealtimeStatusAndSet()
+    {
+        Assert.True((await _s.Ok(RealtimeMethods.Status)).GetProperty("enabled").GetBoolean());
+        var off = await _s.Ok(RealtimeMethods.Set, new { enabled = false });
+        Assert.False(off.GetProperty("enabled").GetBoolean());
+        Assert.False(_s.Realtime.Enabled);
+        Assert.Equal(ScanErrorCodes.Forbidden, await _s.Refused(RealtimeMethods.Set, new { enabled = true }, TestService.User));
+    }
+
+    [Fact]
+    public async Task DefenseStatusAndProFeaturesOnTheFreeEdition()
+    {
+        var d = await _s.Ok(DefenseMethods.Status);
+        Assert.False(d.GetProperty("ransomware").GetProperty("active").GetBoolean());
+        Assert.False(d.GetProperty("network").GetProperty("firewallAvailable").GetBoolean());
+        Assert.Empty(d.GetProperty("network").GetProperty("rules").EnumerateArray());
+        Assert.Equal("detect", d.GetProperty("usb").GetProperty("mode").GetString());
+        Assert.Equal(Editions.LockedError, await _s.Refused(DefenseMethods.FirewallBlock, new { kind = "ip", value = "203.0.113.9" }));
+        Assert.Equal(Editions.LockedError, await _s.Refused(DefenseMethods.UsbSetMode, new { mode = "Block" }));
+        var web = await _s.Ok(DefenseMethods.WebCheck, new { url = "https://www.banco.example/entrar" });
+        Assert.False(web.GetProperty("blocked").GetBoolean());
+        Assert.False(web.GetProperty("pro").GetBoolean());
+        Assert.Equal("banco.example", web.GetProperty("host").GetString());
+    }
+
+    [Fact]
+    public async Task MonitorListsThisMachinesPrograms()
+    {
+        var list = await _s.Ok(MonitorMethods.List, new { sort = "memory", limit = 10 }, TestService.User);
+        Assert.True(list.GetProperty("totals").GetProperty("processes").GetInt32() > 0);
+        Assert.NotEmpty(list.GetProperty("programs").EnumerateArray());
+        Assert.False(list.GetProperty("isAdministrator").GetBoolean());
+    }
+
+    [Fact]
+    public async Task WorldThreatsAnswerWithoutLicenceAndStoringAKeyNeedsOne()
+    {
+        var w = await _s.Ok(IntelMethods.World);
+        Assert.True(w.GetProperty("enabled").GetBoolean());
+        Assert.Equal(0, w.GetProperty("reports").GetInt64());
+        Assert.Equal(LicenseMethods.RequiredError, await _s.Refused(IntelMethods.WorldKey, new { key = "llave" }));
+        Assert.Equal("", (await _s.Ok(IntelMethods.WorldKey)).GetProperty("key").GetString());
+    }
+
+    [Fact]
+    public async Task LicenseStatusIsTheFreeEditionWithProLocked()
+    {
+        var l = await _s.Ok(LicenseMethods.Status);
+        Assert.Equal("unlicensed", l.GetProperty("state").GetString());
+        Assert.Equal(Editions.Gratis, l.GetProperty("edition").GetString());
+        Assert.Equal(Editions.ProFeatures, l.GetProperty("locked").EnumerateArray().Select(x => x.GetString()));
+    }
+
+    [Fact]
+    public async Task PinGuardsTurningRealtimeOffUntilTheSessionIsUnlocked()
+    {
+        var admin = new ClientContext("S-1-5-21-1-500", true, @"PC\admin");
+        var set = await _s.Ok(PinMethods.Set, new { pin = "", newPin = "4321" }, admin);
+        Assert.True(set.GetProperty("unlocked").GetBoolean());
+
+        var other = new ClientContext("S-1-5-21-1-500", true, @"PC\admin");
+        Assert.Equal(PinMethods.RequiredError, await _s.Refused(RealtimeMethods.Set, new { enabled = false }, other));
+        Assert.True(_s.Realtime.Enabled);
+        await _s.Ok(RealtimeMethods.Set, new { enabled = true }, other);
+        Assert.Equal(PinMethods.WrongError, await _s.Refused(PinMethods.Unlock, new { pin = "0000" }, other));
+        Assert.Equal(PinGuard.MaxAttempts - 1, (await _s.Ok(PinMethods.Status, client: other)).GetProperty("attemptsLeft").GetInt32());
+        await _s.Ok(PinMethods.Unlock, new { pin = "4321" }, other);
+        Assert.False((await _s.Ok(RealtimeMethods.Set, new { enabled = false }, other)).GetProperty("enabled").GetBoolean());
+    }
+
+    [Fact]
+    public async Task UpdateAndCloudStatus()
+    {
+        var u = await _s.Ok(UpdateMethods.Status);
+        Assert.Equal("uptodate", u.GetProperty("state").GetString());
+        Assert.Equal("1.0.0", u.GetProperty("current").GetString());
+        var c = await _s.Ok(CloudAgentMethods.Status);
+        Assert.False(c.GetProperty("enrolled").GetBoolean());
+        Assert.Equal(IpcErrorCodes.BadRequest, await _s.Refused(CloudAgentMethods.Enroll, new { server = "http://consola.example", code = "x" }));
+    }
+
+    [Fact]
+    public async Task RefusesWhatTheProtocolDoesNotAllow()
+    {
+        Assert.Equal(IpcErrorCodes.UnknownMethod, await _s.Refused("nada.de.nada"));
+        Assert.Equal(IpcErrorCodes.BadRequest, (await _s.Raw("{no es json"u8.ToArray(), TestService.Admin)).GetProperty("error").GetProperty("code").GetString());
+        var old = await _s.Call(IpcMethods.Ping, version: 2);
+        Assert.Equal(IpcErrorCodes.ProtocolMismatch, old.GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal("7", old.GetProperty("id").GetString());
+        Assert.Equal(ScanErrorCodes.Forbidden, await _s.Refused(ScanMethods.Start, new { paths = new[] { _s.Root } }, TestService.User));
+        var big = Encoding.UTF8.GetBytes("{\"v\":1,\"id\":\"1\",\"method\":\"ping\",\"params\":{\"x\":\"" + new string('a', ProtocolInfo.MaxMessageBytes) + "\"}}");
+        Assert.Equal(IpcErrorCodes.BadRequest, (await _s.Raw(big, TestService.Admin)).GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal(IpcErrorCodes.BadRequest, await _s.Refused(ScanMethods.Report));
+    }
+}
