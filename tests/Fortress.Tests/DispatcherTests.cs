@@ -34,6 +34,7 @@ public sealed class TestService : IDisposable
     public DefenseHost Defense { get; }
     public JsonFileLoggerProvider Logs { get; }
     public RequestDispatcher Dispatcher { get; }
+    public ServiceRuntime Runtime { get; } = new("1.0.0", "console");
 
     public static readonly ClientContext Admin = new("S-1-5-21-1-500", true, @"PC\admin");
     public static readonly ClientContext User = new("S-1-5-21-1-1001", false, @"PC\ana");
@@ -44,7 +45,6 @@ public sealed class TestService : IDisposable
         var (db, events, settings) = (Data.Database, Data.Events, Data.Settings);
         Root = Data.Folder("usuario");
         Logs = new JsonFileLoggerProvider(paths.LogDirectory);
-        var runtime = new ServiceRuntime("1.0.0", "console");
         var signatures = new SignatureStore(db) { OwnListFile = Path.Combine(paths.Root, "listas", "propias-huellas.txt") };
         signatures.Load();
         var repository = new ScanRepository(db);
@@ -84,7 +84,7 @@ public sealed class TestService : IDisposable
             NullLogger<CloudAgent>.Instance);
         var updater = new ProgramUpdater(settings, events, "1.0.0", null!, null!, Path.Combine(paths.Root, "actualizaciones"), null,
             () => true, NullLogger<ProgramUpdater>.Instance);
-        Dispatcher = new RequestDispatcher(runtime, db, events, Logs, NullLogger<RequestDispatcher>.Instance,
+        Dispatcher = new RequestDispatcher(Runtime, db, events, Logs, NullLogger<RequestDispatcher>.Instance,
             new ScanServices(jobs, quarantine, signatures, engines), new RealtimeServices(Realtime, incidents), Defense, world, cloud,
             new ResourceMonitor(new ProcessTerminator(), null), license, updater, new PinGuard(settings, events));
     }
