@@ -25,7 +25,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Fortress.Tests;
 
-/// <summary>The service's parts joined as Program.cs joins them (console mode, no licence), on a temp data folder.</summary>
+/// <summary>The service's parts joined as Program.cs joins them (service mode unless told, no licence), on a temp data folder.</summary>
 public sealed class TestService : IDisposable
 {
     public TestData Data { get; } = new();
@@ -34,13 +34,15 @@ public sealed class TestService : IDisposable
     public DefenseHost Defense { get; }
     public JsonFileLoggerProvider Logs { get; }
     public RequestDispatcher Dispatcher { get; }
-    public ServiceRuntime Runtime { get; } = new("1.0.0", "console");
+    public ServiceRuntime Runtime { get; }
 
     public static readonly ClientContext Admin = new("S-1-5-21-1-500", true, @"PC\admin");
     public static readonly ClientContext User = new("S-1-5-21-1-1001", false, @"PC\ana");
+    public static readonly ClientContext OtherUser = new("S-1-5-21-1-1002", false, @"PC\luis");
 
-    public TestService()
+    public TestService(string runMode = "service")
     {
+        Runtime = new("1.0.0", runMode);
         var paths = Data.Paths;
         var (db, events, settings) = (Data.Database, Data.Events, Data.Settings);
         Root = Data.Folder("usuario");
@@ -148,7 +150,7 @@ public sealed class DispatcherTests : IDisposable
     {
         var s = await _s.Ok(IpcMethods.GetStatus);
         Assert.Equal("1.0.0", s.GetProperty("serviceVersion").GetString());
-        Assert.Equal("console", s.GetProperty("runMode").GetString());
+        Assert.Equal("service", s.GetProperty("runMode").GetString());
         Assert.True(s.GetProperty("database").GetProperty("healthy").GetBoolean());
         Assert.Equal(_s.Logs.CurrentFile, s.GetProperty("logs").GetProperty("currentFile").GetString());
         Assert.Contains(s.GetProperty("modules").EnumerateArray(), m => m.GetProperty("id").GetString() == "quarantine"
@@ -169,29 +171,37 @@ public sealed class DispatcherTests : IDisposable
     }
 
     [Fact]
-    public async Task ScanIsFollowedToItsReportAndTheDetectionGoesToQuarantineAndBack()
+    public async Task AUsersScanIsFollowedToItsReportAndTheirDetectionGoesToQuarantineAndBack()
     {
+        var (ana, luis) = (TestService.User, TestService.OtherUser);
         var eicar = Path.Combine(_s.Root, "eicar.com");
         File.WriteAllText(eicar, TestData.Eicar);
-        var id = (await _s.Ok(ScanMethods.Start, new { paths = new[] { _s.Root }, label = "Carpeta" })).GetProperty("jobId").GetInt64();
-        JsonElement job = default;
-        for (var i = 0; i < 100; i++)
+        var id = (await _s.Ok(ScanMethods.Start, new { paths = new[] { _s.Root }, label = "Carpeta" }, ana)).GetProperty("jobId").GetInt64();
+        var job = await _s.Ok(ScanMethods.Get, new { jobId = id }, ana);
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); job.GetProperty("State").GetString() != ScanStates.Completed && DateTime.UtcNow < deadline;)
         {
-            job = await _s.Ok(ScanMethods.Get, new { jobId = id });
-            if (job.GetProperty("State").GetString() == ScanStates.Completed) break;
-            await Task.Delay(50);
+            await Task.Delay(20);
+            job = await _s.Ok(ScanMethods.Get, new { jobId = id }, ana);
         }
+        // Completed only once saved and reported.
         Assert.Equal(ScanStates.Completed, job.GetProperty("State").GetString());
-        var report = await _s.Ok(ScanMethods.Report, new { jobId = id });
+        Assert.True(job.TryGetProperty("FinishedAt", out _));
+        Assert.True(File.Exists(Path.Combine(_s.Data.Paths.Root, "informes", $"analisis-{id}.txt")));
+        Assert.Equal(ScanErrorCodes.NotFound, await _s.Refused(ScanMethods.Get, new { jobId = id }, luis));
+        Assert.Empty((await _s.Ok(ScanMethods.History, client: luis)).GetProperty("Jobs").EnumerateArray());
+        var report = await _s.Ok(ScanMethods.Report, new { jobId = id }, ana);
         var detection = Assert.Single(report.GetProperty("Detections").EnumerateArray());
         Assert.Equal("malicious", detection.GetProperty("verdict").GetString());
-        Assert.Single((await _s.Ok(ScanMethods.History)).GetProperty("Jobs").EnumerateArray());
+        var detectionId = new { id = detection.GetProperty("id").GetInt64() };
+        Assert.Equal(ScanErrorCodes.NotFound, await _s.Refused(ScanMethods.QuarantineDetection, detectionId, luis));
 
-        Assert.True((await _s.Ok(ScanMethods.QuarantineDetection, new { id = detection.GetProperty("id").GetInt64() })).GetProperty("ok").GetBoolean());
+        Assert.True((await _s.Ok(ScanMethods.QuarantineDetection, detectionId, ana)).GetProperty("ok").GetBoolean());
         Assert.False(File.Exists(eicar));
-        var item = Assert.Single((await _s.Ok(ScanMethods.QuarantineList)).GetProperty("items").EnumerateArray());
-        Assert.Empty((await _s.Ok(ScanMethods.QuarantineList, client: TestService.User)).GetProperty("items").EnumerateArray());
-        await _s.Ok(ScanMethods.QuarantineRestore, new { id = item.GetProperty("id").GetInt64() });
+        var item = new { id = Assert.Single((await _s.Ok(ScanMethods.QuarantineList, client: ana)).GetProperty("items").EnumerateArray()).GetProperty("id").GetInt64() };
+        Assert.Empty((await _s.Ok(ScanMethods.QuarantineList, client: luis)).GetProperty("items").EnumerateArray());
+        Assert.Equal(ScanErrorCodes.NotFound, await _s.Refused(ScanMethods.QuarantineRestore, item, luis));
+        Assert.Equal(ScanErrorCodes.NotFound, await _s.Refused(ScanMethods.QuarantineDelete, item, luis));
+        await _s.Ok(ScanMethods.QuarantineRestore, item, ana);
         Assert.Equal(TestData.Eicar, File.ReadAllText(eicar));
     }
 
@@ -202,7 +212,6 @@ public sealed class DispatcherTests : IDisposable
         var off = await _s.Ok(RealtimeMethods.Set, new { enabled = false });
         Assert.False(off.GetProperty("enabled").GetBoolean());
         Assert.False(_s.Realtime.Enabled);
-        Assert.Equal(ScanErrorCodes.Forbidden, await _s.Refused(RealtimeMethods.Set, new { enabled = true }, TestService.User));
     }
 
     [Fact]
@@ -285,7 +294,8 @@ public sealed class DispatcherTests : IDisposable
         var old = await _s.Call(IpcMethods.Ping, version: 2);
         Assert.Equal(IpcErrorCodes.ProtocolMismatch, old.GetProperty("error").GetProperty("code").GetString());
         Assert.Equal("7", old.GetProperty("id").GetString());
-        Assert.Equal(ScanErrorCodes.Forbidden, await _s.Refused(ScanMethods.Start, new { paths = new[] { _s.Root } }, TestService.User));
+        using var console = new TestService("console");
+        Assert.Equal(ScanErrorCodes.Forbidden, await console.Refused(ScanMethods.Start, new { paths = new[] { console.Root } }, TestService.Admin));
         var big = Encoding.UTF8.GetBytes("{\"v\":1,\"id\":\"1\",\"method\":\"ping\",\"params\":{\"x\":\"" + new string('a', ProtocolInfo.MaxMessageBytes) + "\"}}");
         Assert.Equal(IpcErrorCodes.BadRequest, (await _s.Raw(big, TestService.Admin)).GetProperty("error").GetProperty("code").GetString());
         Assert.Equal(IpcErrorCodes.BadRequest, await _s.Refused(ScanMethods.Report));

@@ -25,14 +25,15 @@ public static partial class SelfProtection
 
     /// <summary>
     /// Deja el proceso solo al alcance de SYSTEM y de los administradores: un usuario normal ya no lo
-    /// puede cerrar ni leer su memoria. False fuera de Windows o si Windows no lo permite.
+    /// puede cerrar ni leer su memoria; solo consultar lo básico (su ruta, que el puente del navegador
+    /// comprueba). False fuera de Windows o si Windows no lo permite.
     /// </summary>
     public static bool HardenCurrentProcess()
     {
         if (!OperatingSystem.IsWindows()) return false;
         try
         {
-            var sd = new RawSecurityDescriptor("D:P(A;;GA;;;SY)(A;;GA;;;BA)");
+            var sd = new RawSecurityDescriptor("D:P(A;;GA;;;SY)(A;;GA;;;BA)(A;;0x1000;;;AU)");
             var bytes = new byte[sd.BinaryLength];
             sd.GetBinaryForm(bytes, 0);
             return SetKernelObjectSecurity(GetCurrentProcess(), DaclSecurityInformation, bytes);

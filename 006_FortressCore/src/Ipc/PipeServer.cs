@@ -81,7 +81,8 @@ public sealed class PipeServer(PipeServerOptions options, RequestDispatcher disp
         {
             await using (pipe.ConfigureAwait(false))
             {
-                var client = Client(pipe);
+                // Windows solo deja tomar la identidad del cliente después de leer algo de la tubería.
+                ClientContext? client = null;
                 var header = new byte[4];
                 while (!ct.IsCancellationRequested && await ReadFrameLengthAsync(pipe, header, ct).ConfigureAwait(false) is { } length)
                 {
@@ -93,6 +94,7 @@ public sealed class PipeServer(PipeServerOptions options, RequestDispatcher disp
                     }
                     var frame = new byte[length];
                     await pipe.ReadExactlyAsync(frame, ct).ConfigureAwait(false);
+                    client ??= Client(pipe);
                     var answer = await dispatcher.DispatchAsync(frame, client, ct).ConfigureAwait(false);
                     await WriteFrameAsync(pipe, answer, ct).ConfigureAwait(false);
                 }

@@ -28,14 +28,14 @@ public sealed class IpcException(string code, string message) : Exception(messag
 
 /// <summary>
 /// Contesta cada método de la tubería con el host que hace el trabajo. Aplica las reglas de los
-/// contratos: versión y tamaño del mensaje, verbos de administrador (<c>forbidden</c>), funciones PRO
+/// contratos: versión y tamaño del mensaje, verbos elevados (<c>forbidden</c> en el modo de prueba), funciones PRO
 /// (<c>pro_required</c>), el PIN de protección (<c>pin_required</c>) y lo que bloquea la política de
 /// la nube; y lo que cada persona solo puede ver de sí misma. Nunca lanza: todo error es una respuesta.
 /// </summary>
 public sealed class RequestDispatcher
 {
     /// <summary>
-    /// Un método: si es de administrador, la función PRO que pide, si necesita la sesión
+    /// Un método: si es elevado (solo en el servicio instalado), la función PRO que pide, si necesita la sesión
     /// desbloqueada con el PIN (según sus parámetros) y lo que hace.
     /// </summary>
     private sealed record Method(bool Elevated, string? Feature, Func<JsonElement?, bool> Privileged,
@@ -101,8 +101,8 @@ public sealed class RequestDispatcher
                 return Refuse(IpcErrorCodes.ProtocolMismatch, $"Este servicio habla la versión {ProtocolInfo.Version} del protocolo.", id);
             if (!_methods.TryGetValue(request.Method, out var method))
                 return Refuse(IpcErrorCodes.UnknownMethod, $"Método desconocido: {request.Method}.", id);
-            if (method.Elevated && !client.IsAdministrator)
-                return Refuse(ScanErrorCodes.Forbidden, "Esto solo lo puede hacer un administrador.", id);
+            if (method.Elevated && _runtime.RunMode == "console")
+                return Refuse(ScanErrorCodes.Forbidden, "Esto solo lo hace el servicio instalado, no el modo de prueba.", id);
             if (method.Feature is { } feature && !_license.Allows(feature))
                 return Refuse(Editions.LockedError, "Esta función es de FORTRESS PRO.", id);
             if (_pin.Configured && method.Privileged(request.Params) && !Unlocked(client))

@@ -123,6 +123,8 @@ public sealed class ScanJobManager
     {
         var ct = job.Cancel.Token;
         string? message = null;
+        // El estado final se ve solo cuando la fila está guardada y el informe escrito.
+        var state = ScanStates.Failed;
         try
         {
             job.State = ScanStates.Running;
@@ -145,19 +147,18 @@ public sealed class ScanJobManager
                     lastSave = DateTimeOffset.UtcNow;
                 }
             }
-            job.State = ScanStates.Completed;
+            state = ScanStates.Completed;
             if (walker.SkippedDirectories > 0)
                 message = $"{walker.SkippedDirectories} carpeta(s) no se pudieron leer.";
         }
         catch (OperationCanceledException)
         {
-            job.State = ScanStates.Cancelled;
+            state = ScanStates.Cancelled;
             message = "Cancelado a pedido.";
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             _logger.LogError(ex, "Falló el análisis {Id}", job.Id);
-            job.State = ScanStates.Failed;
             message = "El análisis falló: " + ex.Message;
         }
         finally
@@ -165,15 +166,16 @@ public sealed class ScanJobManager
             job.CurrentPath = null;
             try
             {
-                Save(job, message, true);
+                Save(job, message, true, state);
                 WriteReport(job.Id);
                 _events.Add(job.Malicious > 0 ? "warning" : "info", "scan",
-                    $"Análisis «{job.Label}» {StateText(job.State)}: {job.Files} archivos, {job.Suspicious + job.Malicious} detección(es).");
+                    $"Análisis «{job.Label}» {StateText(state)}: {job.Files} archivos, {job.Suspicious + job.Malicious} detección(es).");
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 _logger.LogError(ex, "No se pudo guardar el final del análisis {Id}", job.Id);
             }
+            job.State = state;
             _live.TryRemove(job.Id, out _);
             job.Cancel.Dispose();
         }
@@ -202,16 +204,18 @@ public sealed class ScanJobManager
             DetectionActions.None, null));
     }
 
-    private void Save(Job job, string? message, bool finished) =>
-        _repository.UpdateJob(job.Id, job.State, Interlocked.Read(ref job.Files), Interlocked.Read(ref job.Bytes),
+    private void Save(Job job, string? message, bool finished, string? state = null) =>
+        _repository.UpdateJob(job.Id, state ?? job.State, Interlocked.Read(ref job.Files), Interlocked.Read(ref job.Bytes),
             Interlocked.Read(ref job.Skipped), job.Suspicious, job.Malicious, message, finished);
 
     /// <summary>Un análisis del usuario (todos, para un administrador: <paramref name="userSid"/> null), con el progreso en vivo si sigue en marcha.</summary>
     public ScanJobInfo? Get(long id, string? userSid)
     {
+        // Lo vivo se mira antes que la fila: un estado final en vivo ya está guardado en ella.
+        _live.TryGetValue(id, out var job);
         if (_repository.GetJob(id) is not { } found || !Owns(found.UserSid, userSid))
             return null;
-        return _live.TryGetValue(id, out var job) ? Live(found.Job, job) : found.Job;
+        return job is not null ? Live(found.Job, job) : found.Job;
     }
 
     /// <summary>Los análisis en marcha del usuario (o de todos).</summary>
