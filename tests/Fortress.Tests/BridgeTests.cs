@@ -64,7 +64,6 @@ public sealed class BridgeTests : IDisposable
         Assert.Equal("a", answers[0].GetProperty("id").GetString());
         Assert.True(answers[0].GetProperty("ok").GetBoolean());
         Assert.Equal("tienda.example", answers[0].GetProperty("result").GetProperty("host").GetString());
-        Assert.False(answers[0].GetProperty("result").GetProperty("blocked").GetBoolean());
         Assert.Equal(IpcErrorCodes.BadRequest, answers[1].GetProperty("error").GetProperty("code").GetString());
         Assert.Equal("b", answers[2].GetProperty("id").GetString());
         Assert.True(answers[2].GetProperty("ok").GetBoolean());

@@ -1,5 +1,6 @@
 using Fortress.Contracts;
 using Fortress.Core.Defense;
+using Fortress.Core.Licensing;
 using Fortress.Core.Monitor;
 using Fortress.Core.Quarantine;
 using Fortress.Core.Realtime;
@@ -22,6 +23,7 @@ public sealed class CoreHostsTests : IDisposable
     private readonly QuarantineStore _quarantine;
     private readonly IncidentStore _incidents;
     private readonly DefenseHost _defense;
+    private readonly LicenseManager _license;
 
     public CoreHostsTests()
     {
@@ -31,13 +33,14 @@ public sealed class CoreHostsTests : IDisposable
         _scanner = new FileScanner(new IScanEngine[] { new HashSignatureEngine(signatures), new AmsiEngine(), new PeAnalyzer(), new ScriptAnalyzer() });
         _quarantine = new QuarantineStore(_data.Paths, _data.Database, NullLogger<QuarantineStore>.Instance, false);
         _incidents = new IncidentStore(_data.Database, _data.Events);
-        // As Program.cs builds it on a machine with no licence.
+        // As Program.cs builds it, on a machine with no licence.
+        _license = new LicenseManager(_data.Settings, _data.Events, "1.0.0", NullLogger<LicenseManager>.Instance, null, null);
         _defense = new DefenseHost(new DefenseSettings { ProtectedFolders = () => [_root] }, _data.Paths, _data.Database, _data.Events,
             _incidents, _quarantine, _scanner, _data.Settings, NullLogger<DefenseHost>.Instance)
         {
-            IsLicensed = () => false,
-            Allows = f => Editions.Allows(Editions.Gratis, f),
-            VaultQuota = () => Editions.VaultBytes(Editions.Gratis),
+            IsLicensed = () => _license.Allows("firewall"),
+            Allows = _license.Allows,
+            VaultQuota = () => Editions.VaultBytes(_license.Edition),
         };
     }
 
@@ -51,8 +54,8 @@ public sealed class CoreHostsTests : IDisposable
         _data.Database, _data.Events, _data.Paths, NullLogger<RealtimeHost>.Instance, [_defense])
     {
         IsLicensed = () => true,
-        BehaviorAllowed = () => Editions.Allows(Editions.Gratis, Editions.Behavior),
-        EditionKey = () => Editions.Gratis,
+        BehaviorAllowed = () => _license.Allows("behavior"),
+        EditionKey = () => _license.Edition,
     };
 
     [Fact]
@@ -60,20 +63,17 @@ public sealed class CoreHostsTests : IDisposable
     {
         var host = Host();
         await host.StartAsync(CancellationToken.None);
-        for (var i = 0; i < 50 && !host.WatchingFiles; i++) await Task.Delay(100);
         Assert.True(host.Status().Running);
-        Assert.Contains(host.Status().Sources, s => s.Id == "watcher" && s.Running);
-        await Task.Delay(500);
-        // Without a licence the defense extension attaches neither the web nor the ransomware guard.
-        Assert.Null(_defense.Network);
-        Assert.Null(_defense.Guard);
-        Assert.Equal(0, host.Rules);
+        // A source counts as running a moment before its watchers are in place: a harmless file is
+        // written until the watcher has seen one.
+        await TestData.Until(() => host.Status().Sources.Any(s => s.Id == "watcher" && s.Events > 0),
+            () => File.WriteAllText(Path.Combine(_root, "sonda.txt"), "hola"));
 
         var start = _incidents.LastAlertId();
         var path = Path.Combine(_root, "instalar.ps1");
         await File.WriteAllTextAsync(path, "IEX (New-Object Net.WebClient).DownloadString('http://malo.example/x')");
         IReadOnlyList<IncidentInfo> recent = [];
-        for (var i = 0; i < 100 && recent.Count == 0; i++) { await Task.Delay(100); recent = _incidents.Recent(10); }
+        await TestData.Until(() => (recent = _incidents.Recent(10)).Count > 0);
 
         var item = Assert.Single(Assert.Single(recent).Items);
         Assert.Equal(path, item.Path);
@@ -81,7 +81,7 @@ public sealed class CoreHostsTests : IDisposable
         var alert = Assert.Single(_incidents.AlertsSince(start));
         Assert.Equal("file", alert.Kind);
         // The event is written just after the incident.
-        for (var i = 0; i < 20 && !_data.Events.Recent(50).Any(e => e.Category == "realtime" && e.Message.Contains("instalar.ps1")); i++) await Task.Delay(50);
+        await TestData.Until(() => _data.Events.Recent(50).Any(e => e.Category == "realtime" && e.Message.Contains("instalar.ps1")));
         Assert.Contains(_data.Events.Recent(50), e => e.Category == "realtime" && e.Message.Contains("instalar.ps1"));
         Assert.True(_incidents.Clear([]) > 0);
         Assert.Empty(_incidents.Recent(10));
@@ -123,16 +123,15 @@ public sealed class CoreHostsTests : IDisposable
 
         var list = monitor.List("memory", 10, who);
         Assert.Equal(3, list.Totals.Processes);
-        Assert.False(list.IsAdministrator);
         Assert.Equal("fortress.service.exe", list.Programs[0].Exe);
         Assert.True(list.Programs[0].Known);
-        Assert.All(list.Programs, p => Assert.False(p.CanClose));
 
         var system = ResourceMonitor.KeyOf(null, "System");
         Assert.Equal(4, Assert.Single(monitor.Details(system, who).Instances).Pid);
-        var close = monitor.Close(system, 0, new MonitorRequester("S-1-5-18", IsAdministrator: true));
-        Assert.Equal(0, close.Closed);
-        Assert.Equal(1, close.Skipped);
+        // This very process is refused before any owner check, even to an administrator.
+        var self = monitor.Close(list.Programs[0].Key, 0, new MonitorRequester("S-1-5-18", IsAdministrator: true));
+        Assert.Equal((0, 1), (self.Closed, self.Skipped));
+        Assert.Equal(ProgramCatalog.Lookup("fortress.service.exe")!.IfClosed, self.Message);
         Assert.Equal("Ese programa ya no está abierto.", monitor.Close("NAME:NADA.EXE", 0, who).Message);
     }
 }

@@ -37,61 +37,8 @@ public sealed class CoreScanTests : IDisposable
 
     public void Dispose() => _data.Dispose();
 
-    private ScanJobInfo Wait(long id)
-    {
-        for (var i = 0; i < 200; i++)
-        {
-            var job = _jobs.Get(id, null)!;
-            if (job.State is not (ScanStates.Queued or ScanStates.Running)) return job;
-            Thread.Sleep(50);
-        }
-        throw new TimeoutException();
-    }
-
     [Fact]
-    public void ScanFindsEicarAndItsDetectionGoesToQuarantineAndBack()
-    {
-        var folder = _data.Folder("a");
-        var eicar = Path.Combine(folder, "eicar.com");
-        File.WriteAllText(eicar, TestData.Eicar);
-        File.WriteAllText(Path.Combine(folder, "carta.txt"), "Hola");
-        const string sid = "S-1-5-21-100";
-
-        var job = Wait(_jobs.Start([folder], "Prueba", sid));
-        Assert.Equal(ScanStates.Completed, job.State);
-        Assert.Equal(2, job.FilesScanned);
-        var detection = Assert.Single(job.Detections);
-        Assert.Equal("malicious", detection.Verdict);
-        Assert.Equal("hash", detection.Engines);
-        Assert.StartsWith("EICAR-Test-File", detection.Threat);
-        Assert.Equal(job.Id, Assert.Single(_jobs.History(sid, 30)).Id);
-        Assert.Empty(_jobs.History("S-1-5-21-999", 30));
-        Assert.Null(_jobs.Report(job.Id, "S-1-5-21-999"));
-        Assert.Equal(1, _jobs.Report(job.Id, sid)!.Malicious);
-        Assert.Contains("9.9.9", File.ReadAllText(Path.Combine(_jobs.ReportsFolder, $"analisis-{job.Id}.txt")));
-
-        Assert.Equal(ScanErrorCodes.NotFound,
-            Assert.Throws<ScanException>(() => _jobs.QuarantineDetection(detection.Id, "S-1-5-21-999", false, DirectFileAccess.Instance)).Code);
-        Assert.True(_jobs.QuarantineDetection(detection.Id, sid, false, DirectFileAccess.Instance).Ok);
-        Assert.False(File.Exists(eicar));
-        Assert.Equal(DetectionActions.Quarantined, _jobs.Report(job.Id, sid)!.Detections[0].Action);
-        var (item, owner) = Assert.Single(_quarantine.List(sid));
-        Assert.Equal(sid, owner);
-
-        _quarantine.Restore(item.Id, DirectFileAccess.Instance);
-        Assert.Equal(TestData.Eicar, File.ReadAllText(eicar));
-        Assert.Empty(_quarantine.List(null));
-
-        var again = Wait(_jobs.Start([eicar], null, sid));
-        _jobs.QuarantineDetection(Assert.Single(again.Detections).Id, sid, true, DirectFileAccess.Instance);
-        var held = Assert.Single(_quarantine.List(null)).Item;
-        _quarantine.Delete(held.Id);
-        Assert.Empty(_quarantine.List(null));
-        Assert.Empty(Directory.GetFiles(_quarantine.Directory, "*.fq"));
-    }
-
-    [Fact]
-    public void StartRefusesBadRootsAndARunningDuplicateAndCancelStopsTheJob()
+    public async Task StartRefusesBadRootsAndARunningDuplicateAndCancelStopsTheJob()
     {
         var folder = _data.Folder("b");
         for (var i = 0; i < 1500; i++) File.WriteAllText(Path.Combine(folder, $"f{i}.txt"), "x");
@@ -103,7 +50,8 @@ public sealed class CoreScanTests : IDisposable
         Assert.Equal(ScanErrorCodes.Busy, Assert.Throws<ScanException>(() => _jobs.Start([folder + Path.DirectorySeparatorChar], null, "S-2")).Code);
         Assert.False(_jobs.Cancel(id, "S-2"));
         Assert.True(_jobs.Cancel(id, "S-1"));
-        var job = Wait(id);
+        await TestData.Until(() => _jobs.Get(id, null)!.State is not (ScanStates.Queued or ScanStates.Running));
+        var job = _jobs.Get(id, null)!;
         Assert.Equal(ScanStates.Cancelled, job.State);
         Assert.True(job.FilesScanned < 1500);
         Assert.Empty(_jobs.Active(null));

@@ -5,7 +5,9 @@ using System.Text;
 using System.Text.Json;
 using Fortress.Contracts;
 using Fortress.Core.Cloud;
+using Fortress.Core.Defense;
 using Fortress.Core.Intel;
+using Fortress.Core.Licensing;
 using Fortress.Core.Logging;
 using Fortress.Core.Quarantine;
 using Fortress.Core.Realtime;
@@ -133,8 +135,23 @@ public sealed class CoreServersTests : IDisposable
         signatures.Load();
         var scanner = new FileScanner([new HashSignatureEngine(signatures), new ScriptAnalyzer()]);
         var quarantine = new QuarantineStore(_data.Paths, _data.Database, NullLogger<QuarantineStore>.Instance, false);
+        var incidents = new IncidentStore(_data.Database, _data.Events);
+        // As Program.cs joins them, with no licence.
+        var license = new LicenseManager(_data.Settings, _data.Events, "1.0.0", NullLogger<LicenseManager>.Instance, null, null);
+        using var defense = new DefenseHost(new DefenseSettings { ProtectedFolders = () => [root] }, _data.Paths, _data.Database, _data.Events,
+            incidents, quarantine, scanner, _data.Settings, NullLogger<DefenseHost>.Instance)
+        {
+            IsLicensed = () => license.Allows("firewall"),
+            Allows = license.Allows,
+            VaultQuota = () => Editions.VaultBytes(license.Edition),
+        };
         using var realtime = new RealtimeHost(new RealtimeSettings { Roots = [root] }, scanner, quarantine,
-            new IncidentStore(_data.Database, _data.Events), _data.Database, _data.Events, _data.Paths, NullLogger<RealtimeHost>.Instance);
+            incidents, _data.Database, _data.Events, _data.Paths, NullLogger<RealtimeHost>.Instance, [defense])
+        {
+            IsLicensed = () => true,
+            BehaviorAllowed = () => license.Allows("behavior"),
+            EditionKey = () => license.Edition,
+        };
         await realtime.SetAsync(false);
 
         var enroll = new
@@ -146,8 +163,8 @@ public sealed class CoreServersTests : IDisposable
             .On("https://consola.test/api/v1/devices/enroll", HttpStatusCode.OK, JsonSerializer.Serialize(enroll))
             .On("https://consola.test/api/v1/devices/policy/applied", HttpStatusCode.OK, "{}")
             .On("https://consola.test/api/v1/devices/heartbeat", HttpStatusCode.Unauthorized);
-        // This machine's service has no USB control (no defense host): the USB item is reported as not applied.
-        using var agent = new CloudAgent(_data.Settings, new LocalCloudTarget(realtime, null, quarantine), _data.Events, "1.0.0", false,
+        // Off Windows the USB policy cannot be written: the USB item is reported as not applied, and why.
+        using var agent = new CloudAgent(_data.Settings, new LocalCloudTarget(realtime, defense, quarantine), _data.Events, "1.0.0", false,
             NullLogger<CloudAgent>.Instance, () => http);
 
         Assert.False((await agent.EnrollAsync("http://consola.test", "codigo", null, "ana")).Ok);
@@ -159,7 +176,7 @@ public sealed class CoreServersTests : IDisposable
         Assert.Equal(2, status.AppliedVersion);
         Assert.Equal("PC-1", status.DeviceName);
         Assert.Contains(status.Results!, r => r.Item == "realtime" && r.Ok);
-        Assert.Contains(status.Results!, r => r.Item == "usb" && !r.Ok);
+        Assert.Contains(status.Results!, r => r.Item == "usb" && !r.Ok && r.Detail!.StartsWith("Windows no dejó", StringComparison.Ordinal));
         Assert.False(status.Compliant);
         Assert.Equal(["realtime", "usb"], agent.Locks());
         Assert.Contains("Empresa S.A.", agent.LockMessage("realtime"));

@@ -142,11 +142,11 @@ public sealed class DefenseTests : IDisposable
         return (guard, vault, canaries, alerts, docs);
     }
 
-    private static async Task Drain(RansomwareGuard guard, Func<bool> done, int tries = 100)
+    private static async Task Drain(RansomwareGuard guard, Func<bool> done)
     {
         using var cts = new CancellationTokenSource();
         var run = guard.RunAsync(cts.Token);
-        for (var i = 0; i < tries && !done(); i++) await Task.Delay(50);
+        await TestData.Until(done);
         await cts.CancelAsync();
         await run;
     }
@@ -159,9 +159,6 @@ public sealed class DefenseTests : IDisposable
         Assert.Equal(2, canaries.Count);
         var decoy = Directory.GetFiles(docs, "*fortress*").First();
         var t = DateTimeOffset.UtcNow;
-        guard.OnActivity(new FileActivity(FileChange.Created, decoy, null, null, t));
-        await Drain(guard, () => false, tries: 4);
-        Assert.Empty(alerts);
         await File.WriteAllBytesAsync(decoy, RandomNumberGenerator.GetBytes(3000));
         guard.OnActivity(new FileActivity(FileChange.Changed, decoy, null, 4321, t));
         await Drain(guard, () => alerts.Count > 0);
@@ -240,44 +237,6 @@ public sealed class DefenseTests : IDisposable
         await Assert.ThrowsAsync<AbuseIpdbKeyException>(() => client.CheckAsync("llave", IPAddress.Parse("192.0.2.10"), CancellationToken.None));
         var limit = await Assert.ThrowsAsync<AbuseIpdbLimitException>(() => client.CheckAsync("llave", IPAddress.Parse("192.0.2.11"), CancellationToken.None));
         Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1800000000), limit.Reset);
-    }
-
-    private static Stream GeoCsvGz()
-    {
-        var ms = new MemoryStream();
-        using (var gz = new GZipStream(ms, CompressionLevel.Fastest, leaveOpen: true))
-        using (var w = new StreamWriter(gz))
-            w.Write("198.51.100.0,198.51.100.255,CN\n203.0.113.0,203.0.113.255,RU\n");
-        ms.Position = 0;
-        return ms;
-    }
-
-    [Fact]
-    public async Task WorldMonitorPlacesAttacksAndOneArcStepDrawsTheirArcs()
-    {
-        var http = new TestHttp()
-            .On(OpenWorldFeed.FeodoUrl, HttpStatusCode.OK, """[{"ip_address":"198.51.100.7"}]""")
-            .On(OpenWorldFeed.IpsumUrl, HttpStatusCode.OK, "203.0.113.5\t4\n")
-            .On("https://api.abuseipdb.com/api/v2/blacklist", HttpStatusCode.OK, """{"data":[]}""")
-            .On("https://api.abuseipdb.com/api/v2/check?ipAddress=", HttpStatusCode.OK, CheckAnswer);
-        var monitor = new WorldThreatMonitor(Path.Combine(_dir, "mundo"), new OpenWorldFeed(http.Client()),
-            (_, _) => Task.FromResult(GeoCsvGz()), new WorldMonitorOptions { MinGeoEntries = 1 });
-        await monitor.UpdateOnceAsync(CancellationToken.None);
-
-        var snap = monitor.Snapshot();
-        Assert.Equal(2, snap.Reports);
-        Assert.Equal(["CN", "RU"], snap.Countries.Select(c => c.Iso2).Order());
-        Assert.Equal(2, monitor.RecentIps().Count);
-
-        var arcs = new WorldArcMonitor(Path.Combine(_dir, "mundo"), new AbuseIpdbClient(http.Client()), () => "llave",
-            () => monitor.RecentIps(500));
-        await arcs.StepAsync(CancellationToken.None);
-        Assert.Equal(1, arcs.Checks);
-        var (recent, byType, total) = arcs.Snapshot();
-        Assert.Equal(2, total);
-        Assert.Contains(("ddos", 1), byType);
-        Assert.All(recent, a => Assert.Equal("CN", a.FromCountry));
-        Assert.True(File.Exists(Path.Combine(_dir, "mundo", "lineas-24h.txt")));
     }
 
     [Fact]

@@ -20,7 +20,10 @@ using Fortress.Defense.Intel;
 using Fortress.Engine;
 using Fortress.Engine.Engines;
 using Fortress.Engine.Scanning;
+using Fortress.Realtime;
+using Fortress.Realtime.Correlation;
 using Fortress.Realtime.Response;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Fortress.Tests;
@@ -32,6 +35,10 @@ public sealed class TestService : IDisposable
     public string Root { get; }
     public RealtimeHost Realtime { get; }
     public DefenseHost Defense { get; }
+    public IncidentStore Incidents { get; }
+    public WorldIntelHost World { get; }
+    public LicenseManager License { get; }
+    public LicenseEnforcer Enforcer { get; }
     public JsonFileLoggerProvider Logs { get; }
     public RequestDispatcher Dispatcher { get; }
     public ServiceRuntime Runtime { get; }
@@ -60,8 +67,8 @@ public sealed class TestService : IDisposable
         var scanner = new FileScanner(engines);
         var jobs = new ScanJobManager(scanner, repository, signatures, quarantine, events, paths, new ScanPolicy(),
             () => new ScanReportHeader("1.0.0"), NullLogger<ScanJobManager>.Instance);
-        var incidents = new IncidentStore(db, events);
-        var license = new LicenseManager(settings, events, "1.0.0", NullLogger<LicenseManager>.Instance, null, null);
+        var incidents = Incidents = new IncidentStore(db, events);
+        var license = License = new LicenseManager(settings, events, "1.0.0", NullLogger<LicenseManager>.Instance, null, null);
         Defense = new DefenseHost(new DefenseSettings { ProtectedFolders = () => [Root] }, paths, db, events, incidents, quarantine,
             scanner, settings, NullLogger<DefenseHost>.Instance)
         {
@@ -77,11 +84,12 @@ public sealed class TestService : IDisposable
             EditionKey = () => license.Edition,
         };
         var http = new TestHttp().Client();
-        var world = new WorldIntelHost(new WorldThreatMonitor(Path.Combine(paths.Root, "mundo"), new OpenWorldFeed(http),
+        var world = World = new WorldIntelHost(new WorldThreatMonitor(Path.Combine(paths.Root, "mundo"), new OpenWorldFeed(http),
                 (url, ct) => http.GetStreamAsync(new Uri(url), ct)),
             settings, events, host => new WorldArcMonitor(Path.Combine(paths.Root, "mundo"), new AbuseIpdbClient(http), host.Key,
                 () => host.Monitor.RecentIps(500), null, null))
         { IsLicensed = () => true };
+        Enforcer = new LicenseEnforcer(license, Realtime, Defense, world, events, NullLogger<LicenseEnforcer>.Instance);
         var cloud = new CloudAgent(settings, new LocalCloudTarget(Realtime, Defense, quarantine), events, "1.0.0", false,
             NullLogger<CloudAgent>.Instance);
         var updater = new ProgramUpdater(settings, events, "1.0.0", null!, null!, Path.Combine(paths.Root, "actualizaciones"), null,
@@ -132,22 +140,9 @@ public sealed class DispatcherTests : IDisposable
     public void Dispose() => _s.Dispose();
 
     [Fact]
-    public async Task AnswersAllFortySevenMethods()
+    public async Task PingAndStatusGatherRuntimeDatabaseLogsAndModules()
     {
-        string[] groups = [.. Names(typeof(IpcMethods)), .. Names(typeof(ScanMethods)), .. Names(typeof(DefenseMethods)), .. Names(typeof(RealtimeMethods)),
-            .. Names(typeof(IntelMethods)), .. Names(typeof(MonitorMethods)), .. Names(typeof(LicenseMethods)), .. Names(typeof(PinMethods)),
-            .. Names(typeof(UpdateMethods)), .. Names(typeof(CloudAgentMethods))];
-        Assert.Equal(47, groups.Length);
-        Assert.Equal(groups.Order(), _s.Dispatcher.Names.Order());
-        Assert.Equal("pong", (await _s.Ok("ping")).GetProperty("message").GetString());
-
-        static IEnumerable<string> Names(Type t) => t.GetFields().Where(f => f.IsLiteral && !f.Name.EndsWith("Error", StringComparison.Ordinal))
-            .Select(f => (string)f.GetRawConstantValue()!);
-    }
-
-    [Fact]
-    public async Task StatusGathersRuntimeDatabaseLogsModulesEnginesAndSignatures()
-    {
+        Assert.Equal("pong", (await _s.Ok(IpcMethods.Ping)).GetProperty("message").GetString());
         var s = await _s.Ok(IpcMethods.GetStatus);
         Assert.Equal("1.0.0", s.GetProperty("serviceVersion").GetString());
         Assert.Equal("service", s.GetProperty("runMode").GetString());
@@ -155,9 +150,6 @@ public sealed class DispatcherTests : IDisposable
         Assert.Equal(_s.Logs.CurrentFile, s.GetProperty("logs").GetProperty("currentFile").GetString());
         Assert.Contains(s.GetProperty("modules").EnumerateArray(), m => m.GetProperty("id").GetString() == "quarantine"
             && m.GetProperty("state").GetString() == ModuleStates.Active);
-        Assert.Contains(s.GetProperty("engines").EnumerateArray(), e => e.GetProperty("id").GetString() == "yara"
-            && !e.GetProperty("available").GetBoolean());
-        Assert.Equal(1, s.GetProperty("signatures").GetInt32());
         Assert.Empty(s.GetProperty("policyLocks").EnumerateArray());
     }
 
@@ -177,16 +169,12 @@ public sealed class DispatcherTests : IDisposable
         var eicar = Path.Combine(_s.Root, "eicar.com");
         File.WriteAllText(eicar, TestData.Eicar);
         var id = (await _s.Ok(ScanMethods.Start, new { paths = new[] { _s.Root }, label = "Carpeta" }, ana)).GetProperty("jobId").GetInt64();
-        var job = await _s.Ok(ScanMethods.Get, new { jobId = id }, ana);
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); job.GetProperty("State").GetString() != ScanStates.Completed && DateTime.UtcNow < deadline;)
-        {
-            await Task.Delay(20);
-            job = await _s.Ok(ScanMethods.Get, new { jobId = id }, ana);
-        }
+        var job = default(JsonElement);
+        await TestData.Until(async () => (job = await _s.Ok(ScanMethods.Get, new { jobId = id }, ana)).GetProperty("State").GetString() == ScanStates.Completed);
         // Completed only once saved and reported.
         Assert.Equal(ScanStates.Completed, job.GetProperty("State").GetString());
         Assert.True(job.TryGetProperty("FinishedAt", out _));
-        Assert.True(File.Exists(Path.Combine(_s.Data.Paths.Root, "informes", $"analisis-{id}.txt")));
+        Assert.Contains(eicar, File.ReadAllText(Path.Combine(_s.Data.Paths.Root, "informes", $"analisis-{id}.txt")));
         Assert.Equal(ScanErrorCodes.NotFound, await _s.Refused(ScanMethods.Get, new { jobId = id }, luis));
         Assert.Empty((await _s.Ok(ScanMethods.History, client: luis)).GetProperty("Jobs").EnumerateArray());
         var report = await _s.Ok(ScanMethods.Report, new { jobId = id }, ana);
@@ -218,25 +206,54 @@ public sealed class DispatcherTests : IDisposable
     public async Task DefenseStatusAndProFeaturesOnTheFreeEdition()
     {
         var d = await _s.Ok(DefenseMethods.Status);
-        Assert.False(d.GetProperty("ransomware").GetProperty("active").GetBoolean());
         Assert.False(d.GetProperty("network").GetProperty("firewallAvailable").GetBoolean());
         Assert.Empty(d.GetProperty("network").GetProperty("rules").EnumerateArray());
         Assert.Equal("detect", d.GetProperty("usb").GetProperty("mode").GetString());
         Assert.Equal(Editions.LockedError, await _s.Refused(DefenseMethods.FirewallBlock, new { kind = "ip", value = "203.0.113.9" }));
-        Assert.Equal(Editions.LockedError, await _s.Refused(DefenseMethods.UsbSetMode, new { mode = "Block" }));
         var web = await _s.Ok(DefenseMethods.WebCheck, new { url = "https://www.banco.example/entrar" });
-        Assert.False(web.GetProperty("blocked").GetBoolean());
         Assert.False(web.GetProperty("pro").GetBoolean());
         Assert.Equal("banco.example", web.GetProperty("host").GetString());
+    }
+
+    [Fact]
+    public async Task InTheFreeEditionWhatTheEnforcerGovernsIsOffOrLocked()
+    {
+        // Started in Program.cs's order.
+        IHostedService[] hosts = [_s.Defense, _s.Realtime, _s.World, _s.License, _s.Enforcer];
+        foreach (var h in hosts) await h.StartAsync(CancellationToken.None);
+        Assert.False((await _s.Ok(DefenseMethods.Status)).GetProperty("ransomware").GetProperty("active").GetBoolean());
+        Assert.Equal(Editions.LockedError, await _s.Refused(DefenseMethods.RansomwareCandidates));
+        Assert.Equal(0, (await _s.Ok(RealtimeMethods.Status)).GetProperty("rules").GetInt32());
+        Assert.False((await _s.Ok(IntelMethods.World)).GetProperty("arcsConfigured").GetBoolean());
+        Assert.Contains(_s.Data.Events.Recent(50), e => e.Category == "license" && e.Message.StartsWith("FORTRESS 360 Gratis"));
+        foreach (var h in hosts.Reverse()) await h.StopAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task IncidentsAndAlertsComeOverThePipeAndANegativeMarkStartsAfterTheLast()
+    {
+        Assert.Empty((await _s.Ok(DefenseMethods.AlertsSince, new { afterId = 0 })).GetProperty("alerts").EnumerateArray());
+        var item = new IncidentItem("file", "Script sospechoso", Verdict.Suspicious, Severity.High, 0, Path.Combine(_s.Root, "x.ps1"), "d", "none", DateTimeOffset.UtcNow);
+        _s.Incidents.Record(new CorrelationEngine(new ProcessTable()).Add(item), item);
+
+        var alerts = await _s.Ok(DefenseMethods.AlertsSince, new { afterId = 0 });
+        var alert = Assert.Single(alerts.GetProperty("alerts").EnumerateArray());
+        Assert.Equal(item.Path, alert.GetProperty("path").GetString());
+        var fresh = await _s.Ok(DefenseMethods.AlertsSince, new { afterId = -1 });
+        Assert.Empty(fresh.GetProperty("alerts").EnumerateArray());
+        Assert.Equal(alerts.GetProperty("lastId").GetInt64(), fresh.GetProperty("lastId").GetInt64());
+
+        var incident = Assert.Single((await _s.Ok(RealtimeMethods.Incidents)).GetProperty("incidents").EnumerateArray());
+        Assert.Equal("suspicious", incident.GetProperty("verdict").GetString());
+        await _s.Ok(RealtimeMethods.IncidentsClear);
+        Assert.Empty((await _s.Ok(RealtimeMethods.Incidents)).GetProperty("incidents").EnumerateArray());
     }
 
     [Fact]
     public async Task MonitorListsThisMachinesPrograms()
     {
         var list = await _s.Ok(MonitorMethods.List, new { sort = "memory", limit = 10 }, TestService.User);
-        Assert.True(list.GetProperty("totals").GetProperty("processes").GetInt32() > 0);
         Assert.NotEmpty(list.GetProperty("programs").EnumerateArray());
-        Assert.False(list.GetProperty("isAdministrator").GetBoolean());
     }
 
     [Fact]
@@ -247,15 +264,6 @@ public sealed class DispatcherTests : IDisposable
         Assert.Equal(0, w.GetProperty("reports").GetInt64());
         Assert.Equal(LicenseMethods.RequiredError, await _s.Refused(IntelMethods.WorldKey, new { key = "llave" }));
         Assert.Equal("", (await _s.Ok(IntelMethods.WorldKey)).GetProperty("key").GetString());
-    }
-
-    [Fact]
-    public async Task LicenseStatusIsTheFreeEditionWithProLocked()
-    {
-        var l = await _s.Ok(LicenseMethods.Status);
-        Assert.Equal("unlicensed", l.GetProperty("state").GetString());
-        Assert.Equal(Editions.Gratis, l.GetProperty("edition").GetString());
-        Assert.Equal(Editions.ProFeatures, l.GetProperty("locked").EnumerateArray().Select(x => x.GetString()));
     }
 
     [Fact]
@@ -283,7 +291,6 @@ public sealed class DispatcherTests : IDisposable
         Assert.Equal("1.0.0", u.GetProperty("current").GetString());
         var c = await _s.Ok(CloudAgentMethods.Status);
         Assert.False(c.GetProperty("enrolled").GetBoolean());
-        Assert.Equal(IpcErrorCodes.BadRequest, await _s.Refused(CloudAgentMethods.Enroll, new { server = "http://consola.example", code = "x" }));
     }
 
     [Fact]

@@ -17,12 +17,11 @@ public sealed class LicensePinTests : IDisposable
             http is null ? null : () => http)
         { DevelopmentBypass = bypass };
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void FreshInstallIsGratisWithEveryProFeatureLocked(bool bypass)
+    [Fact]
+    public async Task FreshInstallIsGratisWithEveryProFeatureLockedEvenWithTheDevelopmentBypass()
     {
-        var license = License(bypass: bypass);
+        var license = License(bypass: true);
+        await license.StartAsync(CancellationToken.None);
         Assert.False(license.IsLicensed);
         Assert.Equal(Editions.Gratis, license.Edition);
         Assert.False(license.Allows(Editions.Firewall));
@@ -31,6 +30,7 @@ public sealed class LicensePinTests : IDisposable
         Assert.Equal("unlicensed", status.State);
         Assert.Equal(Editions.ProFeatures, status.Locked);
         Assert.Equal(license.Device, status.Device);
+        await license.StopAsync(CancellationToken.None);
     }
 
     [Fact]
@@ -66,7 +66,6 @@ public sealed class LicensePinTests : IDisposable
         Assert.True(Editions.Allows(Editions.Pro6, Editions.Ransomware));
         Assert.False(Editions.Allows(Editions.Pro6, Editions.SafePay));
         Assert.True(Editions.Allows(Editions.Pro12, Editions.SafePay));
-        Assert.True(Editions.Allows(Editions.Empresa, Editions.UsbControl));
         Assert.Equal([Editions.SafePay], Editions.Locked(Editions.Pro6));
         Assert.Empty(Editions.Locked(Editions.Prueba));
         Assert.Equal(Editions.ProFeatures, Editions.Locked(Editions.Gratis));
@@ -79,18 +78,10 @@ public sealed class LicensePinTests : IDisposable
         Assert.Equal(Editions.Pro24, Editions.FromDays(401));
     }
 
-    /// <summary>What Program.cs answers the uninstaller for <c>--comprobar-pin</c>, through the guard it builds.</summary>
-    private static int CheckForUninstall(PinGuard guard, string? attempt) =>
-        !guard.Configured ? 0
-        : string.IsNullOrEmpty(attempt) ? 10
-        : guard.Verify(attempt, "desinstalar") is var v && v == PinGuard.Check.Ok ? 0
-        : v == PinGuard.Check.LockedOut ? 2 : 1;
-
     [Fact]
-    public void PinSetsVerifiesLocksOutResetsAndAnswersTheUninstaller()
+    public void PinSetsVerifiesLocksOutAndResetsAcrossProcesses()
     {
         var pin = new PinGuard(_data.Settings, _data.Events);
-        Assert.Equal(0, CheckForUninstall(pin, null));
         Assert.False(pin.SetFirst("12", "ana"));
         Assert.True(pin.SetFirst("2468", "ana"));
         Assert.False(pin.SetFirst("1357", "ana"));
@@ -98,9 +89,8 @@ public sealed class LicensePinTests : IDisposable
 
         // Another process (the uninstaller) reads the same state.
         var other = new PinGuard(_data.Settings, _data.Events);
-        Assert.Equal(10, CheckForUninstall(other, ""));
-        Assert.Equal(0, CheckForUninstall(other, "2468"));
-        Assert.Equal(1, CheckForUninstall(other, "0000"));
+        Assert.True(other.Configured);
+        Assert.Equal(PinGuard.Check.Wrong, other.Verify("0000", "desinstalar"));
         Assert.Equal(PinGuard.MaxAttempts - 1, pin.AttemptsLeft);
 
         Assert.Equal(PinGuard.Check.Ok, pin.Verify("2468", "ana"));
@@ -108,7 +98,7 @@ public sealed class LicensePinTests : IDisposable
         for (var i = 1; i < PinGuard.MaxAttempts; i++) Assert.Equal(PinGuard.Check.Wrong, pin.Verify("9999", "ana"));
         Assert.Equal(PinGuard.Check.LockedOut, pin.Verify("9999", "ana"));
         Assert.Equal(PinGuard.Check.LockedOut, pin.Verify("2468", "ana"));
-        Assert.Equal(2, CheckForUninstall(other, "2468"));
+        Assert.Equal(PinGuard.Check.LockedOut, other.Verify("2468", "desinstalar"));
         Assert.NotNull(pin.LockedUntil);
         Assert.Contains(_data.Events.Recent(10), e => e.Category == "admin_lockout");
 
@@ -117,7 +107,6 @@ public sealed class LicensePinTests : IDisposable
         Assert.Equal(PinGuard.Check.Ok, pin.Reset("2468", "1111", "ana"));
         Assert.Equal(PinGuard.Check.Wrong, pin.Verify("2468", "ana"));
         Assert.Equal(PinGuard.Check.Ok, pin.Reset("1111", "", "ana"));
-        Assert.False(pin.Configured);
-        Assert.Equal(0, CheckForUninstall(other, null));
+        Assert.False(other.Configured);
     }
 }

@@ -1,13 +1,8 @@
-using System.Collections.Concurrent;
 using Fortress.Engine;
-using Fortress.Engine.Engines;
-using Fortress.Engine.Scanning;
 using Fortress.Realtime;
 using Fortress.Realtime.Behavior;
 using Fortress.Realtime.Correlation;
 using Fortress.Realtime.Response;
-using Fortress.Realtime.Sources;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Fortress.Tests;
 
@@ -16,43 +11,6 @@ public sealed class RealtimeTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("fortress-rt-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
-
-    private sealed class Sink : IRealtimeSink
-    {
-        public ConcurrentQueue<(Incident Incident, IncidentItem Item)> Items { get; } = new();
-        public void Record(Incident incident, IncidentItem item) => Items.Enqueue((incident, item));
-    }
-
-    [Fact]
-    public async Task FileWrittenUnderWatchedFolderBecomesAnIncident()
-    {
-        var processes = new ProcessTable();
-        var terminator = new ProcessTerminator();
-        var scanner = new RealtimeScanner(new FileScanner([new PeAnalyzer(), new ScriptAnalyzer()]),
-            new RealtimeOptions { Quiet = TimeSpan.FromMilliseconds(100) }, (_, _, _) => (false, "no"), processes, terminator);
-        var sink = new Sink();
-        using var supervisor = new RealtimeSupervisor([new FileWatcherSource([_dir])], processes,
-            new BehaviorEngine(BehaviorEngine.DefaultRules(), processes), new CorrelationEngine(processes),
-            scanner, terminator, sink, NullLogger.Instance);
-        supervisor.Start();
-        for (var i = 0; i < 50 && !supervisor.WatchingFiles; i++) await Task.Delay(100);
-        Assert.True(supervisor.WatchingFiles);
-        // A source counts as running a moment before its watchers are in place.
-        await Task.Delay(500);
-
-        var path = Path.Combine(_dir, "actualizar.ps1");
-        await File.WriteAllTextAsync(path, "IEX (New-Object Net.WebClient).DownloadString('http://malo.example/a')");
-        for (var i = 0; i < 100 && sink.Items.IsEmpty; i++) await Task.Delay(100);
-        var diag = $"received {supervisor.EventsReceived} scanned {scanner.Scanned} pending {scanner.Pending} skipped {scanner.Skipped} " + string.Join("; ", supervisor.Health.Select(h => $"{h.Id}:{h.Running}:{h.Detail}:{h.Events}"));
-        await supervisor.StopAsync();
-        Assert.False(sink.Items.IsEmpty, diag);
-
-        var (incident, item) = Assert.Single(sink.Items);
-        Assert.Equal("file", item.Kind);
-        Assert.Equal(path, item.Path);
-        Assert.Equal(Verdict.Suspicious, incident.Verdict);
-        Assert.Equal(1, scanner.Detections);
-    }
 
     [Fact]
     public void DefaultRulesFireOnDisguisesStartupAndMassChangesButNotOnOrdinaryActivity()

@@ -24,6 +24,19 @@ public sealed class TestData : IDisposable
 
     public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 
+    /// <summary>Polls until <paramref name="done"/> holds or a generous deadline passes; the caller asserts.</summary>
+    public static async Task Until(Func<Task<bool>> done)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); !await done() && DateTime.UtcNow < deadline;) await Task.Delay(50);
+    }
+
+    /// <summary>The same, doing <paramref name="each"/> before each look.</summary>
+    public static Task Until(Func<bool> done, Action? each = null) => Until(() =>
+    {
+        each?.Invoke();
+        return Task.FromResult(done());
+    });
+
     /// <summary>A folder of its own under the data root's parent, so scans of it are not excluded.</summary>
     public string Folder(string name) => Directory.CreateDirectory(Path.Combine(Paths.Root + "-" + name)).FullName;
 

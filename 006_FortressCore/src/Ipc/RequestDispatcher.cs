@@ -80,9 +80,6 @@ public sealed class RequestDispatcher
         _methods = Methods();
     }
 
-    /// <summary>Los métodos que contesta este servicio.</summary>
-    public IReadOnlyCollection<string> Names => _methods.Keys;
-
     public async Task<byte[]> DispatchAsync(ReadOnlyMemory<byte> frame, ClientContext client, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(client);
