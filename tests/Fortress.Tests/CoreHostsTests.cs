@@ -33,15 +33,7 @@ public sealed class CoreHostsTests : IDisposable
         _scanner = new FileScanner(new IScanEngine[] { new HashSignatureEngine(signatures), new AmsiEngine(), new PeAnalyzer(), new ScriptAnalyzer() });
         _quarantine = new QuarantineStore(_data.Paths, _data.Database, NullLogger<QuarantineStore>.Instance, false);
         _incidents = new IncidentStore(_data.Database, _data.Events);
-        // As Program.cs builds it, on a machine with no licence.
-        _license = new LicenseManager(_data.Settings, _data.Events, "1.0.0", NullLogger<LicenseManager>.Instance, null, null);
-        _defense = new DefenseHost(new DefenseSettings { ProtectedFolders = () => [_root] }, _data.Paths, _data.Database, _data.Events,
-            _incidents, _quarantine, _scanner, _data.Settings, NullLogger<DefenseHost>.Instance)
-        {
-            IsLicensed = () => _license.Allows("firewall"),
-            Allows = _license.Allows,
-            VaultQuota = () => Editions.VaultBytes(_license.Edition),
-        };
+        (_license, _defense) = _data.Unlicensed(_incidents, _quarantine, _scanner, _root);
     }
 
     public void Dispose()

@@ -137,14 +137,8 @@ public sealed class CoreServersTests : IDisposable
         var quarantine = new QuarantineStore(_data.Paths, _data.Database, NullLogger<QuarantineStore>.Instance, false);
         var incidents = new IncidentStore(_data.Database, _data.Events);
         // As Program.cs joins them, with no licence.
-        var license = new LicenseManager(_data.Settings, _data.Events, "1.0.0", NullLogger<LicenseManager>.Instance, null, null);
-        using var defense = new DefenseHost(new DefenseSettings { ProtectedFolders = () => [root] }, _data.Paths, _data.Database, _data.Events,
-            incidents, quarantine, scanner, _data.Settings, NullLogger<DefenseHost>.Instance)
-        {
-            IsLicensed = () => license.Allows("firewall"),
-            Allows = license.Allows,
-            VaultQuota = () => Editions.VaultBytes(license.Edition),
-        };
+        var (license, defense) = _data.Unlicensed(incidents, quarantine, scanner, root);
+        using var _ = defense;
         using var realtime = new RealtimeHost(new RealtimeSettings { Roots = [root] }, scanner, quarantine,
             incidents, _data.Database, _data.Events, _data.Paths, NullLogger<RealtimeHost>.Instance, [defense])
         {

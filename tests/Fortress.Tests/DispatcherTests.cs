@@ -68,14 +68,8 @@ public sealed class TestService : IDisposable
         var jobs = new ScanJobManager(scanner, repository, signatures, quarantine, events, paths, new ScanPolicy(),
             () => new ScanReportHeader("1.0.0"), NullLogger<ScanJobManager>.Instance);
         var incidents = Incidents = new IncidentStore(db, events);
-        var license = License = new LicenseManager(settings, events, "1.0.0", NullLogger<LicenseManager>.Instance, null, null);
-        Defense = new DefenseHost(new DefenseSettings { ProtectedFolders = () => [Root] }, paths, db, events, incidents, quarantine,
-            scanner, settings, NullLogger<DefenseHost>.Instance)
-        {
-            IsLicensed = () => license.Allows("firewall"),
-            Allows = license.Allows,
-            VaultQuota = () => Editions.VaultBytes(license.Edition),
-        };
+        (License, Defense) = Data.Unlicensed(incidents, quarantine, scanner, Root);
+        var license = License;
         Realtime = new RealtimeHost(new RealtimeSettings { Roots = [Root] }, scanner, quarantine, incidents, db, events, paths,
             NullLogger<RealtimeHost>.Instance, [Defense])
         {

@@ -1,5 +1,11 @@
+using Fortress.Contracts;
 using Fortress.Core;
+using Fortress.Core.Defense;
+using Fortress.Core.Licensing;
+using Fortress.Core.Quarantine;
+using Fortress.Core.Realtime;
 using Fortress.Core.Storage;
+using Fortress.Engine.Scanning;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Fortress.Tests;
@@ -21,6 +27,19 @@ public sealed class TestData : IDisposable
     public FortressDatabase Database { get; }
     public EventStore Events { get; }
     public SettingsStore Settings { get; }
+
+    /// <summary>A licence manager with no licence, and the defense host joined to it as Program.cs joins them.</summary>
+    public (LicenseManager License, DefenseHost Defense) Unlicensed(IncidentStore incidents, QuarantineStore quarantine, FileScanner scanner, string root)
+    {
+        var license = new LicenseManager(Settings, Events, "1.0.0", NullLogger<LicenseManager>.Instance, null, null);
+        return (license, new DefenseHost(new DefenseSettings { ProtectedFolders = () => [root] }, Paths, Database, Events, incidents, quarantine,
+            scanner, Settings, NullLogger<DefenseHost>.Instance)
+        {
+            IsLicensed = () => license.Allows("firewall"),
+            Allows = license.Allows,
+            VaultQuota = () => Editions.VaultBytes(license.Edition),
+        });
+    }
 
     public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 
