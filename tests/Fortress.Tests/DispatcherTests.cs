@@ -36,7 +36,6 @@ public sealed class TestService : IDisposable
     public RealtimeHost Realtime { get; }
     public DefenseHost Defense { get; }
     public IncidentStore Incidents { get; }
-    public WorldIntelHost World { get; }
     public LicenseManager License { get; }
     public LicenseEnforcer Enforcer { get; }
     public JsonFileLoggerProvider Logs { get; }
@@ -78,7 +77,7 @@ public sealed class TestService : IDisposable
             EditionKey = () => license.Edition,
         };
         var http = new TestHttp().Client();
-        var world = World = new WorldIntelHost(new WorldThreatMonitor(Path.Combine(paths.Root, "mundo"), new OpenWorldFeed(http),
+        var world = new WorldIntelHost(new WorldThreatMonitor(Path.Combine(paths.Root, "mundo"), new OpenWorldFeed(http),
                 (url, ct) => http.GetStreamAsync(new Uri(url), ct)),
             settings, events, host => new WorldArcMonitor(Path.Combine(paths.Root, "mundo"), new AbuseIpdbClient(http), host.Key,
                 () => host.Monitor.RecentIps(500), null, null))
@@ -212,8 +211,8 @@ public sealed class DispatcherTests : IDisposable
     [Fact]
     public async Task InTheFreeEditionWhatTheEnforcerGovernsIsOffOrLocked()
     {
-        // Started in Program.cs's order.
-        IHostedService[] hosts = [_s.Defense, _s.Realtime, _s.World, _s.License, _s.Enforcer];
+        // Started in Program.cs's order; the world map's feed loop stays off (it would go to the network).
+        IHostedService[] hosts = [_s.Defense, _s.Realtime, _s.License, _s.Enforcer];
         foreach (var h in hosts) await h.StartAsync(CancellationToken.None);
         Assert.False((await _s.Ok(DefenseMethods.Status)).GetProperty("ransomware").GetProperty("active").GetBoolean());
         Assert.Equal(Editions.LockedError, await _s.Refused(DefenseMethods.RansomwareCandidates));
