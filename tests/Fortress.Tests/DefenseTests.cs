@@ -213,6 +213,19 @@ public sealed class DefenseTests : IDisposable
         await Assert.ThrowsAsync<HttpRequestException>(() => new BlocklistDeFeed(down.Client()).FetchAsync(TimeSpan.FromHours(1), CancellationToken.None));
     }
 
+    [Fact]
+    public async Task WorldMonitorEndsQuietlyWhenADownloadFailsAfterTheStop()
+    {
+        using var stop = new CancellationTokenSource();
+        Task<Stream> Offline(string url, CancellationToken ct)
+        {
+            stop.Cancel();
+            throw new HttpRequestException("Name or service not known");
+        }
+        var monitor = new WorldThreatMonitor(Path.Combine(_dir, "mundo"), new OpenWorldFeed(new TestHttp().Client()), Offline);
+        await monitor.RunAsync(stop.Token);
+    }
+
     private const string CheckAnswer = """
         {"data":{"countryCode":"CN","totalReports":3,"reports":[
           {"reportedAt":"2026-12-13T10:00:00+00:00","reporterCountryCode":"us","categories":[14,4]},

@@ -103,7 +103,7 @@ public sealed class WorldThreatMonitor
 				await Task.Delay(_options.Interval, _time, ct).ConfigureAwait(false);
 			}
 		}
-		catch (OperationCanceledException) when (ct.IsCancellationRequested)
+		catch (Exception) when (ct.IsCancellationRequested)
 		{
 		}
 		finally
