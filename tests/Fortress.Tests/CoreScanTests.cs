@@ -72,4 +72,18 @@ public sealed class CoreScanTests : IDisposable
         var r = _scanner.ScanContent("x.bin", content, CancellationToken.None);
         Assert.Equal(Verdict.Malicious, r.Verdict);
     }
+
+    [Fact]
+    public void QuarantineThatCannotBeRecordedPutsTheFileBack()
+    {
+        var path = Path.Combine(_data.Folder("q"), "eicar.com");
+        File.WriteAllText(path, TestData.Eicar);
+        var sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
+        using (var holder = _data.Database.OpenConnection())
+        using (holder.BeginTransaction())
+            Assert.Throws<QuarantineException>(() => _quarantine.Quarantine(path, sha, "EICAR", DirectFileAccess.Instance, "S-1"));
+
+        Assert.Equal(TestData.Eicar, File.ReadAllText(path));
+        Assert.Empty(Directory.GetFiles(_quarantine.Directory, "*.fq"));
+    }
 }

@@ -77,8 +77,8 @@ public sealed class CoreServersTests : IDisposable
             }),
         };
         var http = new TestHttp().On("https://listas.test/v1/fortress/listas", HttpStatusCode.OK, Signed(Catalog(3)));
-        foreach (var (name, content) in files)
-            http.On("https://listas.test/archivos/" + name, _ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(content) });
+        foreach (var name in files.Keys)
+            http.On("https://listas.test/archivos/" + name, _ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(files[name]) });
         var updater = new ListUpdater(folder, "https://listas.test", _key.ExportSubjectPublicKeyInfoPem(), () => true,
             () => { yara.Reload(); intel.Reload(); signatures.Load(); reloads++; },
             _data.Settings, _data.Events, NullLogger<ListUpdater>.Instance, () => http);
@@ -105,6 +105,11 @@ public sealed class CoreServersTests : IDisposable
         Assert.Equal(3, updater.Version);
         Assert.Equal(1, reloads);
         Assert.Equal("malo.example\n", File.ReadAllText(Path.Combine(folder, "dominios.txt")));
+
+        Directory.CreateDirectory(Path.Combine(folder, "dominios.txt.nuevo"));
+        http.On("https://listas.test/v1/fortress/listas", HttpStatusCode.OK, Signed(Catalog(6)));
+        Assert.False(await updater.UpdateAsync());
+        Assert.NotNull(updater.LastError);
     }
 
     [Fact]

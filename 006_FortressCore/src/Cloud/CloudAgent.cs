@@ -543,8 +543,11 @@ public sealed partial class CloudAgent : IHostedService, IDisposable
 
         // Solo en modo completo va el detalle de qué se detectó.
         List<TelemetryDetection>? detections = mode == "full"
-            ? [.. _target.DetectionsSince(since).Take(200).Select(d => d with { Path = d.Path is null ? null : UserFolder().Replace(d.Path, "$1*") })]
+            ? [.. _target.DetectionsSince(since).OrderBy(d => d.Time).Take(200).Select(d => d with { Path = d.Path is null ? null : UserFolder().Replace(d.Path, "$1*") })]
             : null;
+        // With a full batch the cutoff stops at its newest detection, so the rest go next time.
+        if (detections is { Count: 200 })
+            now = detections[^1].Time;
 
         using var res = await http.PostAsJsonAsync("/api/v1/devices/telemetry",
             new TelemetryRequest(mode, _target.Counters(), detections),

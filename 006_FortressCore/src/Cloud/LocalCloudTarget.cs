@@ -121,10 +121,10 @@ public sealed class LocalCloudTarget : ICloudPolicyTarget
         var realtime = _realtime;
         var defense = _defense;
 
-        // Realtime, scheduler and update are always reported as available, even when no realtime
+        // Scheduler and update are always reported as available, and realtime only when a realtime
         // host was given. The source-update and URL-filter flags are always off.
         return ModuleCatalog.Current(
-                realtimeAvailable: true,
+                realtimeAvailable: realtime is not null,
                 quarantineAvailable: _quarantine is not null,
                 watchingFiles: realtime?.WatchingFiles ?? false,
                 watchingProcesses: realtime?.WatchingProcesses ?? false,

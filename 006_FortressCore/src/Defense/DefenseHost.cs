@@ -274,6 +274,8 @@ public sealed class DefenseHost : IHostedService, IRealtimeExtension, IDisposabl
         ArgumentNullException.ThrowIfNull(client);
         // A non-administrator sees only versions under their own profile. The list is capped at
         // 5000 entries and only considers versions from before the lockdown.
+        // A SID without a profile entry sees nothing.
+        if (!client.IsAdministrator && ProfileOf(client.UserSid) is null) return [];
         return Vault.RestoreCandidates(client.IsAdministrator ? null : ProfileOf(client.UserSid), Vault.LockdownSince, 5000)
             .Select(v => new RestoreCandidate(v.Path, v.Size, v.Time)).ToList();
     }
@@ -292,7 +294,8 @@ public sealed class DefenseHost : IHostedService, IRealtimeExtension, IDisposabl
         {
             // The backslash is appended so that a profile such as "C:\Users\ana" does not grant
             // access to "C:\Users\ana2".
-            if (requestedProfile is not null && !path.StartsWith(requestedProfile + "\\", StringComparison.OrdinalIgnoreCase))
+            // A non-administrator whose SID has no profile entry owns no path.
+            if (!client.IsAdministrator && (requestedProfile is null || !path.StartsWith(requestedProfile + "\\", StringComparison.OrdinalIgnoreCase)))
             { issues.Add(path + ": no es tuyo"); continue; }
             // Only a version older than the lockdown start is used, so files written during an
             // attack are not brought back.

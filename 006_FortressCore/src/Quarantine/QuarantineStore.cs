@@ -129,7 +129,15 @@ public sealed class QuarantineStore
         command.Parameters.AddWithValue("$src", source);
         // last_insert_rowid() returns the id of the row inserted in the same batch on this
         // connection.
-        var id = (long)command.ExecuteScalar()!;
+        long id;
+        try { id = (long)command.ExecuteScalar()!; }
+        catch (SqliteException ex)
+        {
+            // The original is put back and the store copy dropped, so a failed insert loses nothing.
+            access.CreateNew(path, content);
+            File.Delete(storePath);
+            throw new QuarantineException("No se pudo registrar en la cuarentena: " + ex.Message, ex);
+        }
         _logger.LogInformation("Cuarentena {Id}: {Threat} ({Sha})", id, threat, sha);
         return id;
     }

@@ -416,8 +416,8 @@ public sealed class RealtimeHost : IHostedService, IDisposable
         return new RealtimeStatus(
             Enabled,
             supervisor?.Running ?? false,
-            WatchingFiles,
-            WatchingProcesses,
+            supervisor?.WatchingFiles ?? false,
+            supervisor?.WatchingProcesses ?? false,
             sources,
             supervisor?.EventsReceived ?? 0,
             supervisor?.EventsDropped ?? 0,

@@ -193,10 +193,19 @@ public sealed class FortressDatabase
     {
         var connection = new SqliteConnection(_connectionString);
         connection.Open();
-        using var pragma = connection.CreateCommand();
-        // busy_timeout como guarda: en WAL prácticamente no hay contención de escritura.
-        pragma.CommandText = "PRAGMA busy_timeout = 5000; PRAGMA foreign_keys = ON; PRAGMA synchronous = FULL;";
-        pragma.ExecuteNonQuery();
+        try
+        {
+            using var pragma = connection.CreateCommand();
+            // busy_timeout como guarda: en WAL prácticamente no hay contención de escritura.
+            pragma.CommandText = "PRAGMA busy_timeout = 5000; PRAGMA foreign_keys = ON; PRAGMA synchronous = FULL;";
+            pragma.ExecuteNonQuery();
+        }
+        catch
+        {
+            // Si la configuración falla, la conexión se cierra aquí: nadie más la tiene.
+            connection.Dispose();
+            throw;
+        }
         return connection;
     }
 

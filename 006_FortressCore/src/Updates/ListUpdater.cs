@@ -62,8 +62,9 @@ public sealed partial class ListUpdater : IHostedService, IDisposable
             // Each run builds a fresh handler and client and disposes both when it ends.
             using var http = new HttpClient(_handler(), disposeHandler: true) { Timeout = TimeSpan.FromMinutes(5) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("FORTRESS360");
-            var doc = JsonDocument.Parse(await http.GetStringAsync(new Uri(_server + "/v1/fortress/listas"), ct)
-                .ConfigureAwait(false)).RootElement;
+            using var manifiesto = JsonDocument.Parse(await http.GetStringAsync(new Uri(_server + "/v1/fortress/listas"), ct)
+                .ConfigureAwait(false));
+            var doc = manifiesto.RootElement;
             var datos = doc.GetProperty("datos");
             var bytes = B64Url(datos.GetString()!);
             using (var ecdsa = ECDsa.Create())
@@ -75,7 +76,8 @@ public sealed partial class ListUpdater : IHostedService, IDisposable
                         DSASignatureFormat.Rfc3279DerSequence))
                     throw new InvalidDataException("La lista no tiene la firma de CytaVo: no se instala.");
             }
-            var contenido = JsonDocument.Parse(bytes).RootElement;
+            using var catalogo = JsonDocument.Parse(bytes);
+            var contenido = catalogo.RootElement;
             var version = contenido.GetProperty("version").GetInt64();
             var archivos = contenido.GetProperty("archivos").EnumerateArray().Select(e => new Entry(
                 e.GetProperty("nombre").GetString()!, e.GetProperty("sha256").GetString()!,
@@ -115,7 +117,7 @@ public sealed partial class ListUpdater : IHostedService, IDisposable
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException
                                     or InvalidDataException or JsonException or KeyNotFoundException
-                                    or InvalidOperationException or FormatException or CryptographicException)
+                                    or InvalidOperationException or FormatException or CryptographicException or UnauthorizedAccessException)
         {
             // Sin dominio o servidor fuera: reintenta en silencio y se nota en la consola
             Done(ex.Message);
@@ -164,7 +166,8 @@ public sealed partial class ListUpdater : IHostedService, IDisposable
             var nueva = RulesFolder + ".nuevo";
             if (Directory.Exists(nueva)) Directory.Delete(nueva, true);
             Directory.CreateDirectory(nueva);
-            foreach (var r in JsonDocument.Parse(content).RootElement.EnumerateArray())
+            using var reglas = JsonDocument.Parse(content);
+            foreach (var r in reglas.RootElement.EnumerateArray())
             {
                 var archivo = r.GetProperty("archivo").GetString() ?? "";
                 // Entries whose name fails RuleName are dropped, which also keeps path separators

@@ -286,7 +286,8 @@ CqudngItbqRaIe/hMh+Lpl4qF7KgJ1fqpHyMpLZAR3WMQBQpV7mzTsUgeA==
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidDataException
                                        or JsonException or InvalidOperationException or FormatException
-                                       or KeyNotFoundException or CryptographicException or IOException or UnauthorizedAccessException)
+                                       or KeyNotFoundException or CryptographicException or IOException or UnauthorizedAccessException
+                                   && !(ex is OperationCanceledException && ct.IsCancellationRequested))
         {
             Set("error", ex.Message);
             _logger.LogWarning("Actualización: {Message}", ex.Message);
