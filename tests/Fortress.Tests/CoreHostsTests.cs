@@ -93,11 +93,13 @@ public sealed class CoreHostsTests : IDisposable
         var drive = _data.Folder("usb");
         File.WriteAllText(Path.Combine(drive, "eicar.com"), TestData.Eicar);
         File.WriteAllText(Path.Combine(drive, "fotos.txt"), "vacaciones");
+        Directory.CreateDirectory(Path.Combine(drive, "ilegible.lnk"));
         var report = _defense.Usb.ScanVolume(new UsbVolume(drive, "PRUEBA", 0), CancellationToken.None);
         Assert.Equal(2, report.Files);
         var detection = Assert.Single(report.Detections);
         Assert.Equal(Verdict.Malicious, detection.Verdict);
         Assert.EndsWith("eicar.com", detection.Path);
+        Assert.Single(report.Warnings);
     }
 
     [Fact]

@@ -118,6 +118,10 @@ public sealed class DefenseTests : IDisposable
         Assert.True(File.Exists(doc + ".fortress-cifrado"));
         vault.EndLockdown();
         Assert.False(vault.Stats().Lockdown);
+        vault.EnterLockdown(t.AddMinutes(-31));
+        Assert.False(vault.Lockdown);
+        vault.EnterLockdown(t);
+        Assert.True(vault.Lockdown);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Fortress.Defense.Firewall;
@@ -50,6 +51,7 @@ public sealed partial class WfpFirewall : IDisposable
     public IReadOnlyCollection<FirewallBlock> Blocks => _blocks.Values.ToList();
 
     /// <summary>Blocks all traffic to a remote IP, over both IPv4 and IPv6.</summary>
+    [MethodImpl(MethodImplOptions.Synchronized)] // one check-and-add at a time, so no filter id is lost
     public unsafe FirewallBlock BlockRemoteAddress(IPAddress ip, string reason)
     {
         ArgumentNullException.ThrowIfNull(ip);
@@ -100,6 +102,7 @@ public sealed partial class WfpFirewall : IDisposable
     }
 
     /// <summary>Blocks every connection an executable makes, both address families.</summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public unsafe FirewallBlock BlockApplication(string path, string reason)
     {
         // Full path makes relative and absolute spellings of one program share a key.

@@ -109,9 +109,10 @@ public sealed class VersionVault : IDisposable
     /// <summary>
     /// Only the first start is kept. Repeated alerts during an attack neither extend the 30 minutes
     /// nor move the start.
+    /// An expired lockdown counts as none, so a later attack starts a new one.
     /// </summary>
     public void EnterLockdown(DateTimeOffset since) =>
-        LockdownSince ??= since;
+        LockdownSince = Lockdown ? LockdownSince : since;
 
     /// <summary>
     /// Fin manual del bloqueo.

@@ -82,7 +82,15 @@ public sealed class UsbGuard(FileScanner scanner, Func<IEnumerable<UsbVolume>>? 
             files++;
             if (r.Verdict != Verdict.Clean) detections.Add(r);
         }
-        warnings.AddRange(Tricks(v.Root));
+        try
+        {
+            warnings.AddRange(Tricks(v.Root));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // A locked shortcut or a drive pulled out mid-check ends this check, not the USB loop.
+            warnings.Add("No se pudo terminar la revisión de la memoria: " + e.Message);
+        }
         return new UsbScanReport(v, files, skipped, detections, warnings, DateTimeOffset.UtcNow);
     }
 
@@ -133,6 +141,8 @@ public sealed class UsbGuard(FileScanner scanner, Func<IEnumerable<UsbVolume>>? 
         // non-DWord values the fallback is returned; Deny_Execute is never read.
         if (k?.GetValue("Deny_Read") is int deny && deny == 1) return UsbMode.Block;
         if (k?.GetValue("Deny_Write") is int wr && wr == 1) return UsbMode.ReadOnly;
+        // Values written as 0 allow the drives, so a stored ReadOnly or Block no longer holds.
+        if (k?.GetValue("Deny_Write") is 0 && fallback is UsbMode.ReadOnly or UsbMode.Block) return UsbMode.Off;
         return fallback;
     }
 
