@@ -14,7 +14,7 @@ public sealed class RealtimeScanner : IDisposable
     private readonly Func<string, string, string, (bool Ok, string Message)> _quarantine;
     private readonly ProcessTable _processes;
     private readonly ProcessTerminator _terminator;
-    private readonly Channel<(string Path, int? Pid, bool ProcessStart, int Tries)> _queue;
+    private Channel<(string Path, int? Pid, bool ProcessStart, int Tries)> _queue;
     /// <summary>
     /// Paths waiting to settle, keyed case-insensitively so one file seen under different casings
     /// collapses to one entry. Last is the time of the latest change; the entry is dispatched once
@@ -50,14 +50,16 @@ public sealed class RealtimeScanner : IDisposable
         // Each excluded folder is normalised to a full path ending in one backslash, so "C:\Data"
         // and "C:\Data\" both match "C:\Data\x" but never "C:\DataOld\x".
         _excluded = options.ExcludedFolders.Select(f => Path.TrimEndingDirectorySeparator(Path.GetFullPath(f)) + '\\').ToArray();
+        _queue = NewQueue();
+    }
 
+    private Channel<(string Path, int? Pid, bool ProcessStart, int Tries)> NewQueue() =>
         // When the queue is full the oldest item is discarded so new activity still gets in; each
         // discarded item is counted in Dropped.
-        _queue = Channel.CreateBounded<(string, int?, bool, int)>(new BoundedChannelOptions(options.QueueCapacity)
+        Channel.CreateBounded<(string, int?, bool, int)>(new BoundedChannelOptions(_options.QueueCapacity)
         {
             FullMode = BoundedChannelFullMode.DropOldest,
         }, _ => Interlocked.Increment(ref _dropped));
-    }
 
     /// <summary>Nombres de sistema que cambian constantemente y no merecen abrirse.</summary>
     private static readonly HashSet<string> NoiseFiles = new(StringComparer.OrdinalIgnoreCase)
@@ -158,6 +160,8 @@ public sealed class RealtimeScanner : IDisposable
             // Completing the writer ends the workers' WaitToReadAsync loops once the remaining
             // items are drained.
             _queue.Writer.TryComplete();
+            // The next start reads from a new queue, which takes the writes from now on.
+            _queue = NewQueue();
         }
     }
 
@@ -174,7 +178,12 @@ public sealed class RealtimeScanner : IDisposable
                 {
                     while (_queue.Reader.TryRead(out var read))
                     {
-                        ScanOne(read.Path, read.Pid, read.ProcessStart, read.Tries, ct);
+                        // A file whose scan or response throws ends neither this worker nor the process.
+                        try
+                        {
+                            ScanOne(read.Path, read.Pid, read.ProcessStart, read.Tries, ct);
+                        }
+                        catch (Exception ex) when (ex is not (OperationCanceledException or OutOfMemoryException)) { }
                     }
                 }
             }
@@ -245,6 +254,8 @@ public sealed class RealtimeScanner : IDisposable
             return;
         }
         Interlocked.Increment(ref _detections);
+        // A flagged file that stays is not remembered as done, so launching it later is caught.
+        _seen.TryRemove(path, out _);
 
         string action;
         string message;

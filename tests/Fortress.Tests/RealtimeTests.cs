@@ -1,4 +1,6 @@
 using Fortress.Engine;
+using Fortress.Engine.Engines;
+using Fortress.Engine.Scanning;
 using Fortress.Realtime;
 using Fortress.Realtime.Behavior;
 using Fortress.Realtime.Correlation;
@@ -65,5 +67,38 @@ public sealed class RealtimeTests : IDisposable
         Assert.False(terminator.Terminate(4, null).Terminated);
         Assert.False(terminator.Terminate(Environment.ProcessId, null).Terminated);
         Assert.Equal(0, terminator.TerminatedCount);
+    }
+
+    [Fact]
+    public async Task ScannerWorksAgainAfterARestartSurvivesAThrowingHandlerAndCatchesAFlaggedFileAtLaunch()
+    {
+        var scanner = new RealtimeScanner(new FileScanner([new ScriptAnalyzer()]), new RealtimeOptions(), (_, _, _) => (false, "no"),
+            new ProcessTable(), new ProcessTerminator());
+        var outcomes = new System.Collections.Concurrent.ConcurrentQueue<RealtimeOutcome>();
+        scanner.Detected += o =>
+        {
+            outcomes.Enqueue(o);
+            throw new InvalidOperationException("el registro de incidentes falló");
+        };
+        using (var first = new CancellationTokenSource())
+        {
+            var run = scanner.RunAsync(first.Token);
+            await first.CancelAsync();
+            await run;
+        }
+
+        using var second = new CancellationTokenSource();
+        var again = scanner.RunAsync(second.Token);
+        var path = Path.Combine(_dir, "instalar.ps1");
+        File.WriteAllText(path, "IEX (New-Object Net.WebClient).DownloadString('http://malo.example/x')");
+        scanner.OnFileActivity(new FileActivity(FileChange.Created, path, null, 42, DateTimeOffset.UtcNow));
+        await TestData.Until(() => !outcomes.IsEmpty);
+        scanner.OnProcessStarted(new ProcessStarted(43, 1, path, null, DateTimeOffset.UtcNow));
+        await TestData.Until(() => outcomes.Count > 1);
+        await second.CancelAsync();
+        await again;
+
+        Assert.Equal([false, true], outcomes.Select(o => o.OnProcessStart));
+        Assert.Equal(Verdict.Suspicious, outcomes.First().Result.Verdict);
     }
 }
