@@ -172,6 +172,7 @@ public sealed class FileScanner
         };
 
         var findings = new List<Finding>();
+        string? errors = null;
         foreach (var engine in engines.Where(e => e.Health.Available))
         {
             ct.ThrowIfCancellationRequested();
@@ -179,6 +180,8 @@ public sealed class FileScanner
             catch (Exception e) when (e is not OperationCanceledException and not OutOfMemoryException)
             {
                 // A failing engine must not stop the others from checking this entry.
+                // Its error goes in the note, as for a file on disk.
+                errors = $"{errors}{engine.Id}: {e.Message} ";
             }
         }
 
@@ -194,7 +197,7 @@ public sealed class FileScanner
             note = ArchiveNote(archive);
         }
 
-        return new FileScanResult(name, FileScanStatus.Scanned, sha256, content.Length, item.Kind, VerdictRules.Combine(findings), findings, note);
+        return new FileScanResult(name, FileScanStatus.Scanned, sha256, content.Length, item.Kind, VerdictRules.Combine(findings), findings, Join(errors?.Trim(), note));
     }
 
     /// <summary>Hashes the whole stream while copying at most <paramref name="keep"/> bytes into <paramref name="content"/>.</summary>
