@@ -43,7 +43,10 @@ public sealed class UsbGuard(FileScanner scanner, Func<IEnumerable<UsbVolume>>? 
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(2));
         while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(false))
         {
-            var volumes = _volumes().ToList();
+            List<UsbVolume> volumes;
+            // A drive pulled out while it is listed is left for the next tick, not the end of the loop.
+            try { volumes = _volumes().ToList(); }
+            catch (IOException) { continue; }
             foreach (var v in volumes.Where(v => !known.Contains(v.Root)))
             {
                 // The mode is read per drive, so a policy change applies to the next drive found.
