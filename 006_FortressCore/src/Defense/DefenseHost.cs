@@ -275,8 +275,9 @@ public sealed class DefenseHost : IHostedService, IRealtimeExtension, IDisposabl
         // A non-administrator sees only versions under their own profile. The list is capped at
         // 5000 entries and only considers versions from before the lockdown.
         // A SID without a profile entry sees nothing.
-        if (!client.IsAdministrator && ProfileOf(client.UserSid) is null) return [];
-        return Vault.RestoreCandidates(client.IsAdministrator ? null : ProfileOf(client.UserSid), Vault.LockdownSince, 5000)
+        var profile = client.IsAdministrator ? null : ProfileOf(client.UserSid);
+        if (!client.IsAdministrator && profile is null) return [];
+        return Vault.RestoreCandidates(profile, Vault.LockdownSince, 5000)
             .Select(v => new RestoreCandidate(v.Path, v.Size, v.Time)).ToList();
     }
 
