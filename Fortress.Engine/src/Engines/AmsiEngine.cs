@@ -5,12 +5,12 @@ namespace Fortress.Engine.Engines;
 /// <summary>
 /// Interfaz de Protección contra Software Malicioso (AMSI), la misma que usa
 /// Defender. Habla del antivirus del propio Windows, por lo que no hay
-/// analizador con el que quedarse sin base de datos (OC-22).
+/// analizador con el que quedarse sin base de datos.
 /// </summary>
 public sealed class AmsiEngine : IScanEngine, IDisposable
 {
     /// <summary>Límite por debajo del que AMSI opera con fiabilidad; por
-    /// encima, el contenido se trocea con solape (OC-23).</summary>
+    /// encima, el contenido se trocea con solape.</summary>
     public const int MaxBytes = 16 * 1024 * 1024;
 
     private readonly nint _context;

@@ -3,7 +3,7 @@ namespace Fortress.Engine.Engines;
 /// <summary>
 /// Detección por huella: SHA-256 del contenido contra la base local de firmas.
 /// Las huellas son públicas (VirusShare/MalwareBazaar), así que no es
-/// información protegida (OC-20).
+/// información protegida.
 /// </summary>
 public sealed class HashSignatureEngine : IScanEngine
 {

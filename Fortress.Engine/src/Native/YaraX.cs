@@ -6,8 +6,8 @@ namespace Fortress.Engine.Native;
 
 /// <summary>
 /// Parte C de la API de YARA-X (yara_x.h). Siempre detrás de la interfaz de
-/// dominio <see cref="Engines.IYaraRuleSet"/>: el código del motor habla en
-/// términos de reglas de YARA, no de punteros (OC-18).
+/// dominio de <see cref="Engines.YaraXEngine"/>: el código del motor habla en
+/// términos de reglas de YARA, no de punteros.
 /// </summary>
 internal static partial class YaraX
 {
@@ -56,7 +56,7 @@ internal static partial class YaraX
 
     /// <summary>
     /// Transfiere la propiedad de las reglas al llamador. El compilador NO se
-    /// destruye: reutilizable incluso tras un fallo (OC-21).
+    /// destruye: reutilizable incluso tras un fallo.
     /// </summary>
     [LibraryImport(Lib, EntryPoint = "yrx_compiler_build")]
     public static partial nint CompilerBuild(nint compiler);
