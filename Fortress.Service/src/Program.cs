@@ -45,7 +45,7 @@ internal class Program
             // With FORTRESS_PIPE set, that pipe name goes through with an empty path. Otherwise
             // the official service pipe and this executable's path are passed.
             return await PuenteNavegador.RunAsync(entrada, salida,
-                pipe ?? "Fortress360.Service.v1", pipe is not null ? "" : Environment.ProcessPath ?? "")
+                pipe ?? Fortress.Contracts.ProtocolInfo.PipeName, pipe is not null ? "" : Environment.ProcessPath ?? "")
                    .ConfigureAwait(false);
         }
         // Uninstaller exit codes: 0 means go ahead (nothing installed, no PIN set, or PIN
@@ -81,11 +81,11 @@ internal class Program
         paths.EnsureCreated(asService);
         var pipeOverride = Environment.GetEnvironmentVariable("FORTRESS_PIPE");
         var pipeName = asService
-            ? "Fortress360.Service.v1"
-            : pipeOverride is { Length: > 0 } ? pipeOverride : "Fortress360.Service.v1.dev";
+            ? Fortress.Contracts.ProtocolInfo.PipeName
+            : pipeOverride is { Length: > 0 } ? pipeOverride : Fortress.Contracts.ProtocolInfo.DevelopmentPipeName;
         // Console runs may never take the service pipe name, whatever the case of the letters,
         // even through FORTRESS_PIPE. Exit code 3 marks this refusal.
-        if (!asService && string.Equals(pipeName, "Fortress360.Service.v1", StringComparison.OrdinalIgnoreCase))
+        if (!asService && string.Equals(pipeName, Fortress.Contracts.ProtocolInfo.PipeName, StringComparison.OrdinalIgnoreCase))
         {
             Console.Error.WriteLine("En modo consola no se puede usar la tubería oficial del servicio.");
             return 3;
@@ -406,10 +406,10 @@ internal class Program
                     .Add("warning", "scan", $"{interrupted} análisis quedaron a medias porque el servicio se detuvo.");
             }
             // Engine health is only logged. An unavailable engine does not stop startup.
-            foreach (var ae in host.Services.GetRequiredService<IReadOnlyList<Fortress.Engine.IScanEngine>>())
+            foreach (var engine in host.Services.GetRequiredService<IReadOnlyList<Fortress.Engine.IScanEngine>>())
             {
-                logger.LogInformation("Motor {Engine}: {State} — {Detail}", ae.Id,
-                    ae.Health.Available ? "disponible" : "NO disponible", ae.Health.Detail);
+                logger.LogInformation("Motor {Engine}: {State} — {Detail}", engine.Id,
+                    engine.Health.Available ? "disponible" : "NO disponible", engine.Health.Detail);
             }
         }
         catch (Exception ex)
