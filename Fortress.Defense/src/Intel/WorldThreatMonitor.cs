@@ -291,12 +291,12 @@ public sealed class WorldThreatMonitor
 			var types = new Dictionary<string, int>(StringComparer.Ordinal);
 			var countryHits = new Dictionary<string, int>(StringComparer.Ordinal);
 
-			long ips = 0;
+			long reports = 0;
 			foreach (WorldAttack a in _attacks)
 			{
 				// Lo que quedó fuera de la ventana desde la última poda no cuenta.
 				if (a.Time < now - _options.Window) continue;
-				ips++;
+				reports++;
 				ipsCounted.Add(a.Ip);
 				var h = (int)Math.Floor((a.Time - since).TotalHours);
 				if (h is >= 0 and < 24)
@@ -315,7 +315,7 @@ public sealed class WorldThreatMonitor
 				Detail,
 				_lastFetch,
 				NextUpdateAt,
-				Reports: ips,
+				Reports: reports,
 				UniqueIps: ipsCounted.Count,
 				TimelineStart: since,
 				Timeline: timeline,

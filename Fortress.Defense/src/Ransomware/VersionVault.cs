@@ -456,9 +456,9 @@ public sealed class VersionVault : IDisposable
             // 90; if 80 remain afterwards, 10 more go on top of the 10 already counted.
             var k = rows.Count - removed;
             EnforceQuota(c);
-            using var cmd2 = c.CreateCommand();
-            cmd2.CommandText = "SELECT COUNT(*) FROM versions;";
-            removed += k - (int)(long)cmd2.ExecuteScalar()!;
+            using var countCommand = c.CreateCommand();
+            countCommand.CommandText = "SELECT COUNT(*) FROM versions;";
+            removed += k - (int)(long)countCommand.ExecuteScalar()!;
         }
         return removed;
     }
