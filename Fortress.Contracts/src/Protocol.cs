@@ -46,14 +46,14 @@ public static class IpcErrorCodes
 }
 
 /// <summary>
-/// Pre-activation status values a module may report. Every module reports
-/// <see cref="NotImplemented"/> until the phase that provides its real behavior.
+/// Status values a module may report. A module this service does not have reports
+/// <see cref="NotImplemented"/>.
 /// </summary>
 public static class ModuleStates
 {
     /// <summary>Foundation present, no protection logic yet.</summary>
     public const string NotImplemented = "not_implemented";
-    /// <summary>Operational (Phase 2+).</summary>
+    /// <summary>Operational.</summary>
     public const string Active = "active";
     /// <summary>Installed but turned off by policy.</summary>
     public const string Disabled = "disabled";
@@ -61,9 +61,8 @@ public static class ModuleStates
     public const string Error = "error";
 
     /// <summary>
-    /// Recognized and turned on, but hardware actuation isn't wired (Phase 5.13 ARP
-    /// isolation: decisions are computed and audited, the Cisco claim is pending field
-    /// verification). The tray shows this as Standby so intent and actuation are never
+    /// Recognized and turned on, but hardware actuation isn't wired: decisions are computed
+    /// and audited. The tray shows this as Standby so intent and actuation are never
     /// conflated.
     /// </summary>
     public const string Locked = "locked";

@@ -1,5 +1,5 @@
 // Shared request/response models returned by the elevated host (GetStatus,
-// RestoreFromQuarantine) and consumed by the UI. Depends on Status.cs for
+// RestoreFromQuarantine) and consumed by the UI. Depends on FortressModels.cs for
 // RansomwareInfo / NetworkInfo.
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
