@@ -272,7 +272,7 @@ public sealed partial class CloudAgent : IHostedService, IDisposable
             // under "name".
             var machine = string.IsNullOrWhiteSpace(name) ? Environment.MachineName : name.Trim();
             using var http = Client(uri);
-            using var res = await http.PostAsJsonAsync("/api/v1/devices/enroll",
+            using var res = await http.PostAsJsonAsync(CloudApi.Enroll,
                 new EnrollRequest(code, machine, RuntimeInformation.OSDescription, _version),
                 CloudJsonContext.Default.EnrollRequest, ct).ConfigureAwait(false);
 
@@ -421,7 +421,7 @@ public sealed partial class CloudAgent : IHostedService, IDisposable
             // The drift is captured before sending. The heartbeat reports exactly this list, and
             // it is cleared only after a successful reply.
             var drift = Drift;
-            using var res = await http.PostAsJsonAsync("/api/v1/devices/heartbeat",
+            using var res = await http.PostAsJsonAsync(CloudApi.Heartbeat,
                 new HeartbeatRequest(_version, Applied, _target.Modules(), Compliant, drift),
                 CloudJsonContext.Default.HeartbeatRequest, ct).ConfigureAwait(false);
 
@@ -454,7 +454,7 @@ public sealed partial class CloudAgent : IHostedService, IDisposable
             // The policy is fetched only when the console's version differs from the applied one.
             // After enrollment the applied version is 0, so the first heartbeat pulls it unless
             // the console reports 0.
-            if (hb.PolicyVersion != Applied && await http.GetFromJsonAsync("/api/v1/devices/policy", CloudJsonContext.Default.CloudPolicy, ct).ConfigureAwait(false) is { } p)
+            if (hb.PolicyVersion != Applied && await http.GetFromJsonAsync(CloudApi.Policy, CloudJsonContext.Default.CloudPolicy, ct).ConfigureAwait(false) is { } p)
                 await ApplyAsync(http, p, ct).ConfigureAwait(false);
 
             await SendTelemetryAsync(http, ct).ConfigureAwait(false);
@@ -513,7 +513,7 @@ public sealed partial class CloudAgent : IHostedService, IDisposable
         Set("checked", DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture));
 
         // Le informa a la consola qué se aplicó.
-        using var pong = await http.PostAsJsonAsync("/api/v1/devices/policy/applied",
+        using var pong = await http.PostAsJsonAsync(CloudApi.PolicyApplied,
             new PolicyAppliedRequest(p.Version, results), CloudJsonContext.Default.PolicyAppliedRequest, ct).ConfigureAwait(false);
     }
 
@@ -549,7 +549,7 @@ public sealed partial class CloudAgent : IHostedService, IDisposable
         if (detections is { Count: 200 })
             now = detections[^1].Time;
 
-        using var res = await http.PostAsJsonAsync("/api/v1/devices/telemetry",
+        using var res = await http.PostAsJsonAsync(CloudApi.Telemetry,
             new TelemetryRequest(mode, _target.Counters(), detections),
             CloudJsonContext.Default.TelemetryRequest, ct).ConfigureAwait(false);
 

@@ -189,7 +189,7 @@ public sealed class LocalCloudTarget : ICloudPolicyTarget
         // The comparison is strict, so an item quarantined exactly at since is left out. Only the
         // first element of each listed entry is used.
         return _quarantine.List()
-            .Select(x => x.Item1)
+            .Select(x => x.Item)
             .Where(i => i.QuarantinedAt > since)
             .Select(i => new TelemetryDetection(i.Threat, i.Sha256, i.OriginalPath, i.QuarantinedAt))
             .ToList();

@@ -50,7 +50,7 @@ public sealed class ResourceMonitor
     private readonly Dictionary<string, FileFacts> _files = new(StringComparer.OrdinalIgnoreCase);
 
     private Dictionary<int, RawProcess> _previous = [];
-    private ResourceMonitor.Sample? _last;
+    private Sample? _last;
 
     public ResourceMonitor(ProcessTerminator terminator, string? installDirectory, Func<IReadOnlyList<RawProcess>>? take = null)
     {
@@ -71,7 +71,7 @@ public sealed class ResourceMonitor
     /// </summary>
     private Sample Measure()
     {
-        using var _1 = _lock.EnterScope();
+        using var scope = _lock.EnterScope();
 
         var now = Stopwatch.GetTimestamp();
         // Samples closer together than 800 ms are shared, so several callers don't each pay the
@@ -90,10 +90,10 @@ public sealed class ResourceMonitor
         }
 
         var fresh = _take();
-        var now2 = Stopwatch.GetTimestamp();
+        var sampledAt = Stopwatch.GetTimestamp();
         // Clamped to at least 0.05 s so a near-zero interval can't divide CPU and I/O deltas into
         // huge values or by zero.
-        var seconds = Math.Max(0.05, Stopwatch.GetElapsedTime(_previousAt, now2).TotalSeconds);
+        var seconds = Math.Max(0.05, Stopwatch.GetElapsedTime(_previousAt, sampledAt).TotalSeconds);
         // CPU time is in 100 ns ticks summed over all cores, so one fully busy core out of 8 over
         // 1 s gives 1e7 / (1 × 8e7) × 100 = 12.5%.
         var ticksPerSecond = TimeSpan.TicksPerSecond * (double)Environment.ProcessorCount;
@@ -122,14 +122,14 @@ public sealed class ResourceMonitor
 
         // The total is capped at 100 because rounding and per-process clamping can push the sum of
         // per-process values past 100.
-        var measured = new Fortress.Contracts.MonitorTotals(CpuPercent: Math.Round(Math.Min(100, items.Sum(i => i.Cpu)), 1), MemoryUsed: used, MemoryTotal: used + available, IoBytesPerSecond: items.Sum(i => i.Io), Processes: items.Count, Cores: Cores, SampleSeconds: Math.Round(seconds, 2));
+        var measured = new MonitorTotals(CpuPercent: Math.Round(Math.Min(100, items.Sum(i => i.Cpu)), 1), MemoryUsed: used, MemoryTotal: used + available, IoBytesPerSecond: items.Sum(i => i.Io), Processes: items.Count, Cores: Cores, SampleSeconds: Math.Round(seconds, 2));
 
         // This sample becomes the baseline for the next one. It is keyed by PID only; the
         // CreateTime check in the loop catches reused PIDs.
         _previous = fresh.ToDictionary(p => p.Pid);
-        _previousAt = now2;
+        _previousAt = sampledAt;
 
-        _last = new Sample(Items: items, Totals: measured, At: now2);
+        _last = new Sample(Items: items, Totals: measured, At: sampledAt);
         return _last;
     }
 
@@ -309,14 +309,14 @@ public sealed class ResourceMonitor
             .Where(g => g.Flag is not null && !top.Contains(g))
             .OrderByDescending(order));
 
-        return new Fortress.Contracts.MonitorListResult(
+        return new MonitorListResult(
             Totals: sample.Totals,
             Programs: top,
             IsAdministrator: who.IsAdministrator
         );
     }
 
-    private Fortress.Contracts.MonitorProgram Describe(
+    private MonitorProgram Describe(
         string key, List<Item> items, MonitorRequester who, DateTimeOffset now)
     {
         var sample = items[0].P;
@@ -359,16 +359,16 @@ public sealed class ResourceMonitor
         var ifClosed = known?.IfClosed ?? (windows
             ? "Es una pieza de Windows: puede que algo deje de funcionar hasta reiniciar."
             : "Se cierra ese programa: si tenía algo sin guardar, se pierde.");
-        var advice = known?.Advice ?? (windows ? "careful" : "unknown");
+        var advice = known?.Advice ?? (windows ? ProgramCatalog.Careful : ProgramCatalog.Unknown);
         // "protected" applies only when no instance can be closed and at least one is blocked for
         // a reason other than ownership. A purely ownership-based block keeps the normal advice,
         // since an administrator could close it.
         if (reasons.All(b => b is not null)
             && reasons.Any(b => b is not null && !b.StartsWith("Es de Windows o de otra", StringComparison.Ordinal)))
-            advice = "protected";
+            advice = ProgramCatalog.Protected;
         var category = known?.Category ?? (windows ? "windows" : "otro");
 
-        return new Fortress.Contracts.MonitorProgram(
+        return new MonitorProgram(
             Key: key,
             Exe: name,
             Name: title,
@@ -458,7 +458,7 @@ public sealed class ResourceMonitor
                 var launch = who.Sid is not null && string.Equals(i.Info.OwnerSid, who.Sid, StringComparison.OrdinalIgnoreCase) || who.IsAdministrator
                     ? ProcessSnapshot.CommandLine(i.P.Pid) : null;
 
-                return new Fortress.Contracts.MonitorInstance(
+                return new MonitorInstance(
                     Pid: i.P.Pid,
                     ParentPid: i.P.ParentPid,
                     ParentName: byPid.TryGetValue(i.P.ParentPid, out var parent)
@@ -476,7 +476,7 @@ public sealed class ResourceMonitor
                 );
             }).ToList();
 
-        return new Fortress.Contracts.MonitorDetailsResult(key, instances);
+        return new MonitorDetailsResult(key, instances);
     }
 
     /// <summary>
@@ -493,7 +493,7 @@ public sealed class ResourceMonitor
             .Where(i => KeyOf(i.Info.Path, i.P.Name) == key && (pid == 0 || i.P.Pid == pid))
             .ToList();
         if (candidates.Count == 0)
-            return new Fortress.Contracts.MonitorCloseResult(Closed: 0, Skipped: 0, Message: "Ese programa ya no está abierto.");
+            return new MonitorCloseResult(Closed: 0, Skipped: 0, Message: "Ese programa ya no está abierto.");
 
         var name = ProgramCatalog.Lookup(candidates[0].P.Name)?.Name
             ?? Path.GetFileNameWithoutExtension(candidates[0].P.Name);

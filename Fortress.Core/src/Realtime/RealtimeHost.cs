@@ -141,7 +141,7 @@ public sealed class RealtimeHost : IHostedService, IDisposable
 
             var sources = BuildSources();
             sources.AddRange(_extensions.SelectMany(x => x.Sources()));
-            var supervisor = new RealtimeSupervisor(
+            return new RealtimeSupervisor(
                 sources,
                 processTable,
                 behavior,
@@ -150,7 +150,6 @@ public sealed class RealtimeHost : IHostedService, IDisposable
                 _terminator,
                 incidents,
                 logger);
-            return supervisor;
         };
     }
 

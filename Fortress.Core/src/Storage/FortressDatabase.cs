@@ -101,7 +101,7 @@ public sealed class FortressDatabase
             changed_at     TEXT NOT NULL
         );
         """,
-        // Incidencias (M7): un incidente parte de un proceso raíz y agrupa sus elementos.
+        // Incidencias: un incidente parte de un proceso raíz y agrupa sus elementos.
         """
         CREATE TABLE IF NOT EXISTS incidents (
             id         INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -127,7 +127,7 @@ public sealed class FortressDatabase
         );
         CREATE INDEX IF NOT EXISTS ix_incident_items_incident ON incident_items(incident_id);
         """,
-        // Cortafuegos (M8): reglas manuales por IP y por app.
+        // Cortafuegos: reglas manuales por IP y por app.
         //
         // Cuarentena: origen del aislamiento (con valor por defecto 'scan') y resultado del
         // reanálisis posterior.

@@ -166,7 +166,7 @@ public sealed class ScanRepository
     private static List<(ScanJobInfo Job, string UserSid)> ReadJobs(
         SqliteConnection c, string where, Action<SqliteCommand> bind, int limit, bool withDetections = true)
     {
-        var jobs = new List<(ScanJobInfo, string)>();
+        var jobs = new List<(ScanJobInfo Job, string UserSid)>();
         using (var cmd = c.CreateCommand())
         {
             cmd.CommandText =
@@ -197,7 +197,7 @@ public sealed class ScanRepository
             using var cmd = c.CreateCommand();
             cmd.CommandText =
                 "SELECT id, path, sha256, verdict, severity, threat, engines, detail, action, action_message FROM detections WHERE job_id = $j ORDER BY id;";
-            cmd.Parameters.AddWithValue("$j", jobs[i].Item1.Id);
+            cmd.Parameters.AddWithValue("$j", jobs[i].Job.Id);
             using var r = cmd.ExecuteReader();
             var dets = new List<DetectionInfo>();
             while (r.Read())
@@ -207,7 +207,7 @@ public sealed class ScanRepository
 
             // The record is rebuilt with 'with' because the tuple element cannot be changed in
             // place.
-            jobs[i] = (jobs[i].Item1 with { Detections = dets }, jobs[i].Item2);
+            jobs[i] = (jobs[i].Job with { Detections = dets }, jobs[i].UserSid);
         }
 
         return jobs;
